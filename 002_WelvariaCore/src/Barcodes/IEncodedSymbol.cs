@@ -1,0 +1,46 @@
+namespace Welvaria.Core.Barcodes;
+
+/// <summary>
+/// One encoded bar code, whichever its kind.
+/// </summary>
+public interface IEncodedSymbol
+{
+    /// <summary>Data columns: modules for a linear symbol, codewords for a matrix or stacked symbol.</summary>
+    int Columns { get; }
+
+    /// <summary>Data rows; null for a linear symbol.</summary>
+    int? Rows { get; }
+}
+
+/// <summary>An encoded human-readable text run with its span in the full symbol.</summary>
+/// <param name="Text">The human-readable text.</param>
+/// <param name="Start">Left edge of the text in modules.</param>
+/// <param name="Width">Generated span in modules, which a renderer may stretch to the actual size.</param>
+public sealed record TextSegment(string? Text, double Start, double Width);
+
+/// <summary>A linear symbol: a sequence of modules (true for a bar), a human-readable text and the guard module positions.</summary>
+public sealed record LinearSymbol(
+    IReadOnlyList<bool> Modules,
+    string HumanReadable,
+    string Data,
+    IReadOnlyList<(int Position, int Length)> GuardModules,
+    IReadOnlyList<TextSegment>? TextSegments = null) : IEncodedSymbol
+{
+    /// <summary>
+    /// One module per list entry; the default text segment spans 0 to ModuleCount.
+    /// </summary>
+    public int ModuleCount => Modules.Count;
+
+    /// <summary>
+    /// A linear symbol's columns are its modules, so this equals ModuleCount.
+    /// </summary>
+    int IEncodedSymbol.Columns => Modules.Count;
+
+    /// <summary>
+    /// Linear symbols have no rows; the interface reserves null for them.
+    /// </summary>
+    int? IEncodedSymbol.Rows => null;
+
+    /// <summary>The text to draw: the given segments, or else the human-readable text across the whole symbol.</summary>
+    public IReadOnlyList<TextSegment> Segments => TextSegments ?? [new TextSegment(HumanReadable, 0, ModuleCount)];
+}

@@ -1,0 +1,4 @@
+namespace Welvaria.Core.Editing;
+
+/// <summary>The unit lengths are shown in.</summary>
+public enum LengthUnit { Millimetre, Inch }
