@@ -1,23 +1,5 @@
 namespace Welvaria.Core.Barcodes;
 
-/// <summary>
-/// One encoded bar code, whichever its kind.
-/// </summary>
-public interface IEncodedSymbol
-{
-    /// <summary>Data columns: modules for a linear symbol, codewords for a matrix or stacked symbol.</summary>
-    int Columns { get; }
-
-    /// <summary>Data rows; null for a linear symbol.</summary>
-    int? Rows { get; }
-}
-
-/// <summary>An encoded human-readable text run with its span in the full symbol.</summary>
-/// <param name="Text">The human-readable text.</param>
-/// <param name="Start">Left edge of the text in modules.</param>
-/// <param name="Width">Generated span in modules, which a renderer may stretch to the actual size.</param>
-public sealed record TextSegment(string? Text, double Start, double Width);
-
 /// <summary>A linear symbol: a sequence of modules (true for a bar), a human-readable text and the guard module positions.</summary>
 public sealed record LinearSymbol(
     IReadOnlyList<bool> Modules,

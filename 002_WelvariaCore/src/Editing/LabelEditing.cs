@@ -101,7 +101,7 @@ public static class LabelEditing
     /// the top-edge midpoint to the rotate knob, measured along the object's own normal.
     /// </summary>
     public static IReadOnlyDictionary<EditHandle, PointMm> HandlePositions(
-        LabelObject obj, double rotateHandleOffsetMm)
+        LabelObject obj, double rotateHandleOffsetMm = 0)
     {
         var box = ObjectBox.Of(obj);
         var c = box.Center;

@@ -68,6 +68,25 @@ public static class LabelSerializer
     public static string SerializeObjects(ObjectsEnvelope envelope)
         => JsonSerializer.Serialize(envelope, Options);
 
+    /// <summary>The objects of <paramref name="owner"/> in clipboard form, with the fields they
+    /// print and the pictures they show.</summary>
+    public static string SerializeObjects(LabelDocument owner, IEnumerable<LabelObject> objects)
+    {
+        var list = objects.ToList();
+        var names = list.OfType<IBindable>()
+            .SelectMany(b => b.FieldName is { } f ? [f] : FieldTemplate.Names(b.Value))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return SerializeObjects(new ObjectsEnvelope
+        {
+            Fields = owner.Fields.Where(f => names.Contains(f.Name)).ToList(),
+            Objects = list,
+            Images = list.OfType<ImageObject>()
+                .Where(i => i.AssetName is not null && owner.Images.ContainsKey(i.AssetName))
+                .DistinctBy(i => i.AssetName)
+                .ToDictionary(i => i.AssetName!, i => owner.Images[i.AssetName!]),
+        });
+    }
+
     /// <returns>The envelope, or null when the text is not a valid objects clipboard.</returns>
     public static ObjectsEnvelope? DeserializeObjects(string json)
     {
