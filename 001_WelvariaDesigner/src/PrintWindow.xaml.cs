@@ -53,6 +53,8 @@ public partial class PrintWindow : Window
     private readonly Dictionary<string, TextBox> _parameterBoxes = new(StringComparer.OrdinalIgnoreCase);
     private const int MaxPreviewPages = 500;
     private CancellationTokenSource? _printing;
+    // Set once the print log has failed to take a run, so the failure is told only once.
+    private bool _logFailed;
 
     /// <summary>The label's fields that come from the data, not from serials or the date.</summary>
     private IEnumerable<DataField> DataFields => _doc.Fields.Where(f => f.Source == FieldSource.Data);
@@ -1009,6 +1011,71 @@ public partial class PrintWindow : Window
             .ToList();
         return done.Count == 0 ? null : string.Join("; ", done);
     }
+
+    /// <summary>
+    /// Shows the run's pages as printing builds them: the same records and answers, with the
+    /// serial numbers that come next, read but not reserved. At most MaxPreviewPages are built.
+    /// </summary>
+    private async void Preview_Click(object sender, RoutedEventArgs e)
+    {
+        if (!int.TryParse(CopiesBox.Text.Trim(), out var copies) || copies is < 1 or > 99999)
+        {
+            Show("Copies must be a whole number from 1 to 99,999.", true);
+            return;
+        }
+        var asked = _asked.Read(out var problem);
+        if (asked is null) { Show(problem!, true); return; }
+        List<LabelRecord>? records;
+        if (IsLabelSource)
+        {
+            // Rows that can't be read are left out, as printing leaves them out.
+            if (await LabelSourceRecords() is not { } from) return;
+            records = from.Item1;
+        }
+        else if ((records = Records()) is null) return;
+        IReadOnlyDictionary<string, long> first;
+        try { first = Session.Serials.NextAll(_doc); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { Show("The serial numbers can't be read: " + ex.Message, true); return; }
+        // One page past the limit tells that the run holds more.
+        var pages = PrintPlan.Pages(_doc, records, copies, asked, first, false).Take(MaxPreviewPages + 1).ToList();
+        var more = pages.Count > MaxPreviewPages;
+        if (more) pages.RemoveAt(MaxPreviewPages);
+        StatusText.Visibility = Visibility.Collapsed;
+        new PreviewWindow(_doc, pages, more, IsNetwork ? null : PrinterBox.SelectedItem as string) { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>
+    /// Records one run (or one label of a per-label run) in the print log. A log that can't be
+    /// written is told once and doesn't stop printing.
+    /// </summary>
+    private void Log(IRawPrinter printer, int labels, string? serials, string result)
+    {
+        var data = DataBox.SelectedItem as string switch
+        {
+            LabelSourceChoice => _doc.DataSource!.Describe() + RowRange(),
+            FileChoice or DatabaseChoice => _tableSource + RowRange(),
+            TypedChoice => "Typed values",
+            _ => "Sample values"
+        };
+        try
+        {
+            Session.Log.Add(new PrintLogEntry(DateTime.UtcNow, Session.UserName, _doc.Name, _labelPath ?? "",
+                printer.DisplayName, IsDriver ? "Windows driver" : PrinterCode.DisplayName(OutputLanguage),
+                labels, data, serials ?? "", result));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            if (_logFailed) return;
+            _logFailed = true;
+            MessageBox.Show(this, "The print log can't be written: " + ex.Message, "Print log",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>The rows chosen in the range boxes, when they are shown.</summary>
+    private string RowRange() => _fromBox is null || _toBox is null ? ""
+        : $", rows {_fromBox.Text.Trim()}–{_toBox.Text.Trim()}";
 
     /// <summary>Closing during a print cancels the job instead, and keeps the window open.</summary>
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
