@@ -1051,7 +1051,7 @@ public partial class PrintWindow : Window
     /// </summary>
     private void Log(IRawPrinter printer, int labels, string? serials, string result)
     {
-        var data = DataBox.SelectedItem as string switch
+        var data = (DataBox.SelectedItem as string) switch
         {
             LabelSourceChoice => _doc.DataSource!.Describe() + RowRange(),
             FileChoice or DatabaseChoice => _tableSource + RowRange(),

@@ -67,13 +67,13 @@ public sealed class WpfLabelRasterizer : ILabelRasterizer
         element.Width = width * 25.4 / dpi;
         element.Height = height * 25.4 / dpi;
         // Rendered at 96 pixels an inch, a scale of dpi / 25.4 makes each millimetre dpi / 25.4
-        // pixels, so the element fills the bitmap; anything past its box is clipped.
+        // pixels, so the element fills the bitmap; anything past its box is clipped. The scale
+        // sits below the white sheet, so the rendered root carries no transform of its own.
         var sheet = new Border
         {
             Background = Brushes.White,
             ClipToBounds = true,
-            Child = element,
-            LayoutTransform = new ScaleTransform(dpi / 25.4, dpi / 25.4),
+            Child = new Border { Child = element, LayoutTransform = new ScaleTransform(dpi / 25.4, dpi / 25.4) },
         };
         // The sheet is never shown in a window, so layout runs here before it is rendered.
         sheet.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
