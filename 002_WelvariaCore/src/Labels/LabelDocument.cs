@@ -71,7 +71,7 @@ public sealed class LabelDocument
     /// <summary>Keys what is kept per label outside the file, such as its serial numbers.</summary>
     public Guid Id { get; init; } = Guid.NewGuid();
 
-    public string Name { get; set; } = "Label";
+    public string Name { get; set; } = "Untitled label";
 
     public LabelSetup Setup { get; init; } = new();
 

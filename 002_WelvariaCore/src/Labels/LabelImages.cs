@@ -18,4 +18,7 @@ public static class LabelImages
         doc.Images[stored] = bytes;
         return stored;
     }
+
+    /// <summary>The label file's text, pictures included.</summary>
+    public static string Serialize(LabelDocument doc) => LabelSerializer.Serialize(doc);
 }
