@@ -26,7 +26,7 @@ public static class XlsxReader
     {
         var sheets = Sheets(zip);
         // Excel keeps sheet names unique ignoring case, so a name is matched the same way.
-        var (name, path) = sheet == null ? sheets.FirstOrDefault()
+        var (_, path) = sheet == null ? sheets.FirstOrDefault()
             : sheets.FirstOrDefault(s => string.Equals(s.Name, sheet, StringComparison.OrdinalIgnoreCase));
         if (path == null)
             throw new FormatException(sheet == null ? "The workbook has no sheets." : $"The workbook has no sheet named '{sheet}'.");
