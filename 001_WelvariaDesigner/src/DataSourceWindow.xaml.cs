@@ -56,7 +56,7 @@ public partial class DataSourceWindow : Window
 
         (source.Kind switch
         {
-            DataSourceKind.Database => SqlKind,
+            DataSourceKind.SqlServer => SqlKind,
             DataSourceKind.Odbc => OdbcKind,
             _ => FileKind
         }).IsChecked = true;
@@ -77,20 +77,20 @@ public partial class DataSourceWindow : Window
     public DataTable Table => _table;
 
     /// <summary>
-    /// Excel stands for any file source and is the fallback when neither database button is
+    /// File stands for any file source and is the fallback when neither database button is
     /// checked.
     /// </summary>
     private DataSourceKind Kind =>
-        SqlKind.IsChecked == true ? DataSourceKind.Database
+        SqlKind.IsChecked == true ? DataSourceKind.SqlServer
         : OdbcKind.IsChecked == true ? DataSourceKind.Odbc
-        : DataSourceKind.Excel;
+        : DataSourceKind.File;
 
     private void Kind_Checked(object sender, RoutedEventArgs e)
     {
         if (FilePanel == null) return; // fires while the dialog is still being built
-        FilePanel.Visibility = Kind == DataSourceKind.Excel ? Visibility.Visible : Visibility.Collapsed;
-        DatabasePanel.Visibility = Kind == DataSourceKind.Excel ? Visibility.Collapsed : Visibility.Visible;
-        ConnectionHint.Text = Kind == DataSourceKind.Database
+        FilePanel.Visibility = Kind == DataSourceKind.File ? Visibility.Visible : Visibility.Collapsed;
+        DatabasePanel.Visibility = Kind == DataSourceKind.File ? Visibility.Collapsed : Visibility.Visible;
+        ConnectionHint.Text = Kind == DataSourceKind.SqlServer
             ? "e.g. Server=MYPC\\SQLEXPRESS;Database=Labels;Integrated Security=true;TrustServerCertificate=true. " +
               "A password is kept on this PC, not in the label."
             : "e.g. DSN=MyLabels, or Driver={MySQL ODBC 9.0 Unicode Driver};Server=…;Database=…;Uid=…;Pwd=…. " +
@@ -220,7 +220,7 @@ public partial class DataSourceWindow : Window
         // The connection check is Core's, the same one loading uses: different words here
         // would permit a source the loader then refuses.
         var source = new LabelDataSource { Kind = Kind };
-        if (Kind == DataSourceKind.Excel)
+        if (Kind == DataSourceKind.File)
         {
             if (FileBox.Text.Trim().Length == 0) { Show("Choose an Excel or CSV file.", error: true); return null; }
             source.FilePath = FileBox.Text.Trim();
@@ -235,7 +235,7 @@ public partial class DataSourceWindow : Window
         try
         {
             var (clean, pulled) = ConnectionSecrets.Split(
-                Kind == DataSourceKind.Odbc ? DatabaseKind.Odbc : DatabaseKind.Sql,
+                Kind == DataSourceKind.Odbc ? DatabaseKind.Odbc : DatabaseKind.SqlServer,
                 ConnectionBox.Text.Trim());
             // The label keeps the connection without its password. The password goes to the store
             // on this PC.

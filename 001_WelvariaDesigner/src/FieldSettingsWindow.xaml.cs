@@ -47,7 +47,7 @@ public partial class FieldSettingsWindow : Window {
         RepeatBox.Text = serial.RepeatEach.ToString(CultureInfo.InvariantCulture);
         // Without the "Serial numbers" right the button stays disabled, so Reset_Click only runs
         // for users who hold it.
-        ResetButton.IsEnabled = Session.Can(UserRights.SerialNumbers);
+        ResetButton.IsEnabled = Session.Can(UserRights.ResetSerials);
         if (!ResetButton.IsEnabled) ResetButton.ToolTip = "Your user may not change serial numbers.";
         ShowNext();
         // Runs the handler once so the date-format row matches the loaded type. The event args are

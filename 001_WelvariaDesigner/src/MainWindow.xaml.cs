@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -159,7 +160,7 @@ public partial class MainWindow : Window
         // the open label.
         PrintMenu.IsEnabled = PrintButton.IsEnabled = Session.Can(UserRights.Print);
         UsersMenu.Visibility = Session.User?.IsAdmin == true ? Visibility.Visible : Visibility.Collapsed;
-        LogMenu.Visibility = Session.Can(UserRights.Report) ? Visibility.Visible : Visibility.Collapsed;
+        LogMenu.Visibility = Session.Can(UserRights.ViewPrintLog) ? Visibility.Visible : Visibility.Collapsed;
         SignedInItem.Header = "Signed in as " + Session.UserName + (Session.User?.IsAdmin == true ? " (admin)" : "");
         if (_doc is not null)
         {
@@ -181,7 +182,7 @@ public partial class MainWindow : Window
     /// <summary>Opens the print log (for people allowed to see it).</summary>
     private void PrintLog_Click(object sender, RoutedEventArgs e)
     {
-        if (Session.Can(UserRights.Report))
+        if (Session.Can(UserRights.ViewPrintLog))
         {
             new PrintLogWindow { Owner = this }.ShowDialog();
         }
@@ -194,7 +195,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        var window = new PasswordWindow(changing: false) { Owner = this, Title = "Change my password" };
+        var window = new PasswordWindow(askName: false) { Owner = this, Title = "Change my password" };
         if (window.ShowDialog() != true)
         {
             return;
@@ -501,7 +502,7 @@ public partial class MainWindow : Window
         {
             // CSV has no stored password. Other kinds look one up by kind and connection, with a
             // null connection treated as "".
-            var password = source.Kind == DataSourceKind.Csv ? null : ConnectionSecretStore.Get(source.Kind, source.Connection ?? "");
+            var password = source.Kind == DataSourceKind.File ? null : ConnectionSecretStore.Get(source.Kind, source.Connection ?? "");
             var table = await LabelData.LoadAsync(source, _path, password);
             // The person has changed or dropped the label while the database was answering.
             if (!ReferenceEquals(document, _doc))
@@ -740,7 +741,7 @@ public partial class MainWindow : Window
             // Syncing before the history is created makes the first snapshot the synced one, so a
             // freshly opened label is not dirty.
             BarcodeGeometry.SyncAll(_doc);
-            _history = new UndoHistory(_doc, maxDepth: 200);
+            _history = new UndoHistory(_doc, limit: 200);
             Render();
             ApplyZoom();
             _surface.Focus();
@@ -902,7 +903,7 @@ public partial class MainWindow : Window
         }
         try
         {
-            File.WriteAllText(_path, LabelImages.Serialize(_doc));
+            File.WriteAllText(_path, LabelSerializer.Serialize(_doc));
             // The label is marked saved only after the write succeeded.
             _history?.MarkSaved();
             Render();
@@ -988,7 +989,7 @@ public partial class MainWindow : Window
         _table = null;
         _dataError = null;
         BuildGridColumns();
-        _history = new UndoHistory(_doc, maxDepth: 200);
+        _history = new UndoHistory(_doc, limit: 200);
         Render();
         ApplyZoom();
         _surface.Focus();
@@ -1042,7 +1043,7 @@ public partial class MainWindow : Window
         _table = null;
         _dataError = null;
         BuildGridColumns();
-        _history = new UndoHistory(_doc, maxDepth: 200);
+        _history = new UndoHistory(_doc, limit: 200);
         Render();
         ApplyZoom();
         _surface.Focus();
@@ -1186,7 +1187,7 @@ public partial class MainWindow : Window
     private void InsertSerial_Click(object sender, RoutedEventArgs e) => InsertField(FieldSource.Serial);
 
     /// <summary>Places a field that asks for a value each time you print.</summary>
-    private void InsertAsked_Click(object sender, RoutedEventArgs e) => InsertField(FieldSource.Ask);
+    private void InsertAsked_Click(object sender, RoutedEventArgs e) => InsertField(FieldSource.Prompt);
 
     /// <summary>Creates the field, asks for its settings, and puts it on the selected text or barcode or on a new text in the middle of the label.</summary>
     private void InsertField(FieldSource source)

@@ -92,7 +92,7 @@ public partial class NewLabelWindow : Window
         }
 
         ErrorText.Text = $"{label} must be a length up to {Length.FormatWithUnit(MaxSizeMm, DesignerSettings.Unit, 2)}, e.g. " +
-                         (DesignerSettings.Unit == LengthUnit.Inches ? "4 or 4in (or 100mm)." : "100 or 100mm (or 4in).");
+                         (DesignerSettings.Unit == LengthUnit.Inch ? "4 or 4in (or 100mm)." : "100 or 100mm (or 4in).");
         ErrorText.Visibility = Visibility.Visible;
         return false;
     }

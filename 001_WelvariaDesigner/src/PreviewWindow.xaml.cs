@@ -45,7 +45,7 @@ public partial class PreviewWindow : Window
         LayoutText.Text = across.Columns > 1
             ? $"{across.Columns} labels across, each {Length.FormatSize(setup.WidthMm, setup.HeightMm, unit)}, " +
               $"{Length.FormatWithUnit(across.GapMm, unit, 2)} apart (the printer centres the row). " +
-              (across.Fill == AcrossFill.Duplicate ? "Same label in every column." : "Each column is the next label.")
+              (across.Fill == AcrossFill.Repeat ? "Same label in every column." : "Each column is the next label.")
             : "One label across.";
 
         // What the printer can print physically — one label, not the roll. A Windows queue is asked

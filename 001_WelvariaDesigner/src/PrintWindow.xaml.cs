@@ -96,7 +96,7 @@ public partial class PrintWindow : Window
                                   : settings.Printer is not null && printers.Contains(settings.Printer)
                                       ? settings.Printer : printers[0];
         // Without the Data right, typing values, files and queries are not offered.
-        var sources = Session.Can(UserRights.Data)
+        var sources = Session.Can(UserRights.ChooseData)
             ? new[] { TypedChoice, FileChoice, DatabaseChoice }
             : Array.Empty<string>();
         // Without access to data, the label prints from its own source or with its sample values.
@@ -129,7 +129,7 @@ public partial class PrintWindow : Window
             AskPanel.Children.Add(Note(string.Join(", ", perLabel.Select(PromptRules.Question))
                 + ": asked before each label."));
         // The next number of each serial-number field is shown here.
-        foreach (var field in doc.Fields.Where(f => f.Source == FieldSource.SerialNumber))
+        foreach (var field in doc.Fields.Where(f => f.Source == FieldSource.Serial))
         {
             string next;
             // A serial store that can't be read is shown in its row instead of preventing the
@@ -162,7 +162,7 @@ public partial class PrintWindow : Window
         if (across.Columns <= 1) { AcrossText.Text = ""; return; }
         // An unreadable count shows as 1 here. Print_Click rejects it separately.
         var copies = int.TryParse(CopiesBox.Text.Trim(), out var n) && n > 0 ? n : 1;
-        AcrossText.Text = across.Fill == AcrossFill.RepeatLabel
+        AcrossText.Text = across.Fill == AcrossFill.Repeat
             ? $"{across.Columns} across, same label: {copies:N0} row{(copies == 1 ? "" : "s")} = {copies * across.Columns:N0} labels"
             : $"{across.Columns} across: each copy is one label, filling rows of {across.Columns}";
     }
@@ -217,12 +217,12 @@ public partial class PrintWindow : Window
         get
         {
             // A with-copy of the media record, so the choices below never change the document's
-            // own setup.
-            var media = _doc.Setup.Media with { };
-            // Falls back to the document's own setting when nothing is selected.
-            media.Sensing = SensingBox.SelectedValue is MediaSensing s ? s : _doc.Setup.Media.Sensing;
-            media.Finish = FinishBox.SelectedValue is MediaFinish f ? f : _doc.Setup.Media.Finish;
-            return media;
+            // own setup. Each falls back to the document's own setting when nothing is selected.
+            return _doc.Setup.Media with
+            {
+                Sensing = SensingBox.SelectedValue is MediaSensing s ? s : _doc.Setup.Media.Sensing,
+                Finish = FinishBox.SelectedValue is MediaFinish f ? f : _doc.Setup.Media.Finish,
+            };
         }
     }
 
@@ -235,7 +235,7 @@ public partial class PrintWindow : Window
         // SelectionChanged can fire before the named elements are connected.
         if (MediaPanel is null) return;
         GapLabel.Visibility = GapPanel.Visibility =
-            !IsDriver && OutputLanguage == PrinterOutputLanguage.Godex
+            !IsDriver && OutputLanguage == PrinterOutputLanguage.Ezpl
             && JobMedia.Sensing == MediaSensing.Gap ? Visibility.Visible : Visibility.Collapsed;
         MediaPanel.Visibility = IsDriver ? Visibility.Collapsed : Visibility.Visible;
         var dpi = _doc.Setup.Dpi;
@@ -249,7 +249,7 @@ public partial class PrintWindow : Window
                     $"welvaria sends TSPL for TSC printers. The printer's resolution should be {dpi} dpi, or sizes will be off.",
                 PrinterOutputLanguage.Dpl =>
                     $"welvaria sends DPL for Honeywell/Datamax printers; rows are measured from the bottom, so the printer's label must be {Length.FormatWithUnit(_doc.Setup.HeightMm, DesignerSettings.Unit, 2)} long. Its resolution should be {dpi} dpi, or sizes will be off.",
-                PrinterOutputLanguage.Godex =>
+                PrinterOutputLanguage.Ezpl =>
                     $"welvaria sends EZPL for Godex printers, including the label length and gap. The printer's resolution should be {dpi} dpi, or sizes will be off.",
                 _ => $"welvaria sends ZPL, so the printer must understand ZPL (Zebra, or a printer set to ZPL emulation). Its resolution should be {dpi} dpi, or sizes will be off."
             };
@@ -264,9 +264,9 @@ public partial class PrintWindow : Window
         var maximum = Rendering.DriverStock.MaxSize(printer);
         // Half a unit of slack, so rounding in the driver's reported stock width doesn't trigger
         // the warning. A row needing 104.3 against a maximum of 104 passes.
-        if (maximum is null || needed <= maximum.Value.WidthMm + 0.5m) return null;
+        if (maximum is null || needed <= maximum.Value.Width + 0.5m) return null;
         return $"The print width is {Length.FormatWithUnit(needed, DesignerSettings.Unit, 2)}, "
-            + $"but {printer} prints at most {Length.FormatWithUnit(maximum.Value.WidthMm, DesignerSettings.Unit, 2)} wide; "
+            + $"but {printer} prints at most {Length.FormatWithUnit(maximum.Value.Width, DesignerSettings.Unit, 2)} wide; "
             + "the right side will be cut off.";
     }
 
@@ -310,7 +310,7 @@ public partial class PrintWindow : Window
         var source = _doc.DataSource!;
         int? rows = _designTable?.Rows.Count;
         _parameterBoxes.Clear();
-        if (source.Kind != DataSourceKind.Csv)
+        if (source.Kind != DataSourceKind.File)
             foreach (var name in DatabaseSource.ParameterNames(source.Query ?? ""))
             {
                 // The source's saved value for a parameter, matched by name ignoring case. A
@@ -368,7 +368,7 @@ public partial class PrintWindow : Window
         {
             // CSV needs no stored credentials. Database sources look theirs up by kind and
             // connection.
-            var secret = source.Kind == DataSourceKind.Csv ? null
+            var secret = source.Kind == DataSourceKind.File ? null
                 : ConnectionSecretStore.Get(source.Kind, source.Connection ?? "");
             var parameters = _parameterBoxes.Count == 0 ? null
                 : _parameterBoxes.ToDictionary(p => p.Key, p => p.Value.Text.Trim(), StringComparer.OrdinalIgnoreCase);
@@ -682,7 +682,12 @@ public partial class PrintWindow : Window
     /// the printer's command (TSPL QUANTITY, ZPL ^PQ) rather than by resending the label.</summary>
     private async void Print_Click(object sender, RoutedEventArgs e)
     {
-        if (!Session.Can(UserRights.Print)) { Show("Your user may not print.", true); return; }
+        if (!Session.Can(UserRights.Print))
+        {
+            Show(App.TestBuild is { Expired: true }
+                ? "The test version is over, so it no longer prints." : "Your user may not print.", true);
+            return;
+        }
         // Copies are parsed from the box even when the rows supply their own quantity.
         if (!int.TryParse(CopiesBox.Text.Trim(), out var copies) || copies is < 1 or > 99999)
         {
@@ -711,9 +716,9 @@ public partial class PrintWindow : Window
             printer = new WindowsPrinter((string)PrinterBox.SelectedItem, "welvaria - " + _doc.Name);
         }
 
-        // 3 is used when the language isn't Godex, where the gap box isn't read.
+        // 3 is used when the language isn't EZPL, where the gap box isn't read.
         var gap = 3m;
-        if (OutputLanguage == PrinterOutputLanguage.Godex
+        if (OutputLanguage == PrinterOutputLanguage.Ezpl
             && (!Length.TryParse(GapBox.Text, DesignerSettings.Unit, out gap) || gap is < 0 or > 50))
         {
             Show("The gap must be from 0 to " + Length.FormatWithUnit(50, DesignerSettings.Unit, 2) + " (0 = continuous paper).", true);
@@ -777,7 +782,7 @@ public partial class PrintWindow : Window
         else { drivers.Remove(LanguageKey()); languages[LanguageKey()] = OutputLanguage; }
         var gaps = new Dictionary<string, decimal>(_saved.Gaps ?? new(), StringComparer.OrdinalIgnoreCase);
         // Gaps are rounded to two decimals before saving.
-        if (OutputLanguage == PrinterOutputLanguage.Godex) gaps[LanguageKey()] = Math.Round(gap, 2);
+        if (OutputLanguage == PrinterOutputLanguage.Ezpl) gaps[LanguageKey()] = Math.Round(gap, 2);
         var settings = _saved with
         {
             Printer = IsNetwork ? null : printer.DisplayName, Network = IsNetwork, Host = HostBox.Text.Trim(),
@@ -860,7 +865,7 @@ public partial class PrintWindow : Window
         try
         {
             // Serial numbers are reserved only now, once the labels are checked and confirmed.
-            if (_doc.Fields.Any(f => f.Source == FieldSource.SerialNumber))
+            if (_doc.Fields.Any(f => f.Source == FieldSource.Serial))
                 first = Session.Serials.Reserve(_doc, labels);
             serials = SerialRanges(first, labels);
             plan = PrintPlan.Pages(_doc, records, copies, asked, first, false).ToList();
@@ -881,9 +886,9 @@ public partial class PrintWindow : Window
         // driver job is treated as already sending, so a cancel there warns that pages may still
         // print.
         var preparing = !IsDriver;
+        IReadOnlyList<string> warnings;
         try
         {
-            IReadOnlyList<string> warnings;
             if (IsDriver)
             {
                 // The driver renders and spools the job, which can take a while;
@@ -993,7 +998,7 @@ public partial class PrintWindow : Window
     private string? SerialRanges(IReadOnlyDictionary<string, long> first, int labels)
     {
         var done = _doc.Fields
-            .Where(f => f.Source == FieldSource.SerialNumber && first.ContainsKey(f.Name))
+            .Where(f => f.Source == FieldSource.Serial && first.ContainsKey(f.Name))
             .Select(f =>
             {
                 var serial = f.Serial ?? new SerialSettings();

@@ -36,7 +36,7 @@ namespace Welvaria.Designer
 
         private (System.Windows.Controls.CheckBox Box, UserRights Right)[] Rights =>
             [(DesignBox, UserRights.Design), (PrintBox, UserRights.Print), (ChooseDataBox, UserRights.ChooseData),
-             (ResetSerialsBox, UserRights.ResetSerials), (LogBox, UserRights.Log)];
+             (ResetSerialsBox, UserRights.ResetSerials), (LogBox, UserRights.ViewPrintLog)];
 
         private void User_Selected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
@@ -82,7 +82,7 @@ namespace Welvaria.Designer
 
         private void Add_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new PasswordWindow(confirm: true) { Owner = this };
+            var dialog = new PasswordWindow(askName: true) { Owner = this };
             if (dialog.ShowDialog() != true) return;
 
             // A new user starts as a non-admin who may only print.
@@ -96,7 +96,7 @@ namespace Welvaria.Designer
         private void Password_Click(object sender, RoutedEventArgs e)
         {
             if (Selected is not { } user) return;
-            var dialog = new PasswordWindow(confirm: false) { Owner = this, Title = "New password for " + user.Name };
+            var dialog = new PasswordWindow(askName: false) { Owner = this, Title = "New password for " + user.Name };
             if (dialog.ShowDialog() != true) return;
 
             if (Try(() => Session.Users.SetPassword(user.Name, dialog.Password)))

@@ -2,6 +2,7 @@ using Welvaria.Core.Editing;
 using Welvaria.Core.Labels;
 using Welvaria.Designer.Rendering;
 using Microsoft.Win32;
+using System.IO;
 using System.Windows;
 
 namespace Welvaria.Designer.Editing;

@@ -145,7 +145,7 @@ public sealed class PropertiesPanel : ScrollViewer
         ChoiceField("Printer DPI", LabelValidator.SupportedDpi, () => setup.Dpi, v => setup.Dpi = v);
         ChoiceField("Orientation", Enum.GetValues<PrintOrientation>(), () => setup.Orientation, v => setup.Orientation = v);
         ChoiceField("Barcode checks", new[] { "Suggestions", "GS1 compliant" }, () => setup.Compliance == ComplianceMode.Gs1 ? "GS1 compliant" : "Suggestions",
-            v => setup.Compliance = v == "GS1 compliant" ? ComplianceMode.Gs1 : ComplianceMode.Recommended);
+            v => setup.Compliance = v == "GS1 compliant" ? ComplianceMode.Gs1 : ComplianceMode.Suggestions);
         Hint(setup.Compliance == ComplianceMode.Gs1
             ? "GS1 compliant: quiet zones, rotation and GS1 text rules are errors. Use for labels that must pass GS1 checks."
             : "Suggestions: scanning advice (quiet zones, rotation) is shown as warnings; nothing is blocked.");
@@ -284,7 +284,7 @@ public sealed class PropertiesPanel : ScrollViewer
                     // A typed family from the other set would not print, so flip
                     // to a family the new source has: the printer's built-in
                     // fonts, or Arial.
-                    var family = v == FontSource.Printer
+                    var family = v == FontSource.PrinterResident
                         ? (ResidentFonts.Contains(text.Font.Family) ? text.Font.Family : "0")
                         : (ResidentFonts.Contains(text.Font.Family) ? "Arial" : text.Font.Family);
                     text.Font = text.Font with { Source = v, Family = family };
@@ -334,7 +334,7 @@ public sealed class PropertiesPanel : ScrollViewer
                     var dots = BarcodeGeometry.ModuleDots(barcode.ModuleWidthMm, doc.Setup.Dpi);
                     return $"{dots} dot{(dots == 1 ? "" : "s")} @ {doc.Setup.Dpi} dpi = {Length.FormatWithUnit(BarcodeGeometry.DotsToMm(dots, doc.Setup.Dpi), DesignerSettings.Unit, 3)}";
                 }, "The printer can only print whole dots, so the bar width is rounded to this.");
-                if (barcode.Symbology == Symbology.Qr)
+                if (barcode.Symbology == Symbology.QrCode)
                 {
                     ChoiceField("Error correction", Enum.GetValues<QrErrorCorrection>(), () => barcode.QrErrorCorrection,
                         v => barcode.QrErrorCorrection = v);
@@ -514,7 +514,7 @@ public sealed class PropertiesPanel : ScrollViewer
         AddRefresher(() =>
         {
             // The list is rebuilt on every refresh. System fonts are sorted by name.
-            box.ItemsSource = text.Font.Source == FontSource.Printer
+            box.ItemsSource = text.Font.Source == FontSource.PrinterResident
                 ? ResidentFonts
                 : Fonts.SystemFontFamilies.Select(f => f.Source).Order().ToArray();
             // A box being typed into is left alone so the refresh does not replace the user's
@@ -524,7 +524,7 @@ public sealed class PropertiesPanel : ScrollViewer
         });
         // The label is chosen once at build time. The font source is in the panel key, so
         // switching it rebuilds this row.
-        Row(text.Font.Source == FontSource.Printer ? "Printer font" : "Family", box);
+        Row(text.Font.Source == FontSource.PrinterResident ? "Printer font" : "Family", box);
     }
 
     private TextBox TextField(string label, Func<string> get, Action<string> set, bool multiline = false)
@@ -636,7 +636,7 @@ public sealed class PropertiesPanel : ScrollViewer
     /// </summary>
     private static string UnitHint => DesignerSettings.Unit switch
     {
-        LengthUnit.Inches => "\nYou can also type millimetres, e.g. 25mm.",
+        LengthUnit.Inch => "\nYou can also type millimetres, e.g. 25mm.",
         _ => "\nYou can also type inches, e.g. 2in.",
     };
 

@@ -203,7 +203,7 @@ public static class DriverPrinting
         sheet.Child = new Viewbox { Child = label, Stretch = Stretch.Fill };
         // The sheet is never shown in a window, so layout must run here before it is rendered.
         sheet.Measure(size);
-        sheet.Arrange(new Rect(size));
+        sheet.Arrange(new System.Windows.Rect(size));
         sheet.UpdateLayout();
         return sheet;
     }
@@ -341,7 +341,7 @@ public static class DriverPrinting
         /// copy here, against once per page on the driver path.
         /// </summary>
         public override DocumentPage GetPage(int pageNumber)
-            => new(Sheet(_pages[pageNumber], _size, _warnings), _size, new Rect(_size), new Rect(_size));
+            => new(Sheet(_pages[pageNumber], _size, _warnings), _size, new System.Windows.Rect(_size), new System.Windows.Rect(_size));
     }
 
     private static PrintQueue FindQueue(LocalPrintServer server, string name)

@@ -245,15 +245,15 @@ public static class LabelCanvasBuilder
             Foreground = value is null ? Placeholder : ink ?? Ink,
             // Name, bold, italic and size only; pt -> mm by the spool's conversion, so the
             // preview lays a string out as it prints.
-            FontFamily = new FontFamily(font.Source == FontSource.Builtin ? "Arial Narrow" : font.Family),
-            FontWeight = font.Bold || font.Source == FontSource.Builtin ? FontWeights.Bold : FontWeights.Normal,
+            FontFamily = new FontFamily(font.Source == FontSource.PrinterResident ? "Arial Narrow" : font.Family),
+            FontWeight = font.Bold || font.Source == FontSource.PrinterResident ? FontWeights.Bold : FontWeights.Normal,
             FontStyle = font.Italic ? FontStyles.Italic : FontStyles.Normal,
             FontSize = (double)sizePt * MmPerPoint,
             TextAlignment = text.Alignment switch
             {
                 Welvaria.Core.Labels.TextAlignment.Center => System.Windows.TextAlignment.Center,
                 Welvaria.Core.Labels.TextAlignment.Right => System.Windows.TextAlignment.Right,
-                Welvaria.Core.Labels.TextAlignment.Justified => System.Windows.TextAlignment.Justify,
+                Welvaria.Core.Labels.TextAlignment.Justify => System.Windows.TextAlignment.Justify,
                 _ => System.Windows.TextAlignment.Left,
             },
             TextWrapping = TextWrapping.Wrap,
