@@ -5,7 +5,7 @@ public sealed record LinearSymbol(
     IReadOnlyList<bool> Modules,
     string HumanReadable,
     string Data,
-    IReadOnlyList<(int Position, int Length)> GuardModules,
+    IReadOnlyList<(int Start, int Length)> GuardModules,
     IReadOnlyList<TextSegment>? TextSegments = null) : IEncodedSymbol
 {
     /// <summary>
