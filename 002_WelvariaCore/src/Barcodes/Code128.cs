@@ -14,7 +14,7 @@ public sealed record Code128Symbol(IReadOnlyList<int> Codewords, IReadOnlyList<b
 public static class Code128
 {
     /// <summary>The character that stands for FNC1 (see <see cref="Gs1.ToCode128Data"/>).</summary>
-    public const char Fnc1Char = 'ñ';
+    private const char Fnc1Char = MatrixEncoder.PrinterFnc1;
 
     private const int CodeC = 99, CodeB = 100, CodeA = 101, Fnc1 = 102, StartA = 103, Stop = 106;
 
@@ -91,7 +91,8 @@ public static class Code128
                 words.Add(set == 'A' ? CodeA : CodeB);
             }
             // Four or more digits in an even run go to set C; an odd run leaves its first digit here.
-            if (Digits(i) is var run && run >= 4 && run % 2 == 0)
+            var run = Digits(i);
+            if (run >= 4 && run % 2 == 0)
             {
                 set = 'C';
                 words.Add(CodeC);
