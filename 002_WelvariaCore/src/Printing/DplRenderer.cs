@@ -74,7 +74,7 @@ public static class DplRenderer
         int format = code.Length;
         code.Append(Inv($"{Stx}L{Cr}m{Cr}D11{Cr}"));
 
-        if (doc.Setup.Orientation != LabelOrientation.Normal)
+        if (doc.Setup.Orientation != PrintOrientation.Normal)
             ctx.Warn($"Label orientation {doc.Setup.Orientation} is not supported in DPL output yet; printed as Normal.");
 
         foreach (var obj in doc.Objects)
@@ -233,7 +233,7 @@ public static class DplRenderer
             value = clipped;
 
             // Any font other than a printer's built-in one is drawn as a picture.
-            if (text.Font.Source != FontSource.Internal && rasterizer is not null)
+            if (text.Font.Source != FontSource.PrinterResident && rasterizer is not null)
             {
                 var picture = PictureCode.Text(rasterizer, doc, text, value, size, QuarterTurns(text));
                 if (picture is not null) Picture(picture);

@@ -59,7 +59,7 @@ public static class EzplRenderer
         // follow and E prints.
         code.Append(sensing).Append(Inv($"^W{doc.Setup.WidthMm}\r\n")).Append(finish)
             .Append(Inv($"^P{copies}\r\n^L\r\n"));
-        if (doc.Setup.Orientation != LabelOrientation.Normal)
+        if (doc.Setup.Orientation != PrintOrientation.Normal)
         {
             context.Warn($"Label orientation {doc.Setup.Orientation} is not supported in EZPL output yet; printed as Normal.");
         }
@@ -137,7 +137,7 @@ public static class EzplRenderer
 
             // A font the printer doesn't have is rasterized and sent as a picture when a
             // rasterizer is available.
-            if (text.Font.Source != FontSource.TrueType && rasterizer != null)
+            if (text.Font.Source != FontSource.PrinterResident && rasterizer != null)
             {
                 var placed = PictureCode.Text(rasterizer, doc, text, value, points, QuarterTurns(text));
                 if (placed != null)

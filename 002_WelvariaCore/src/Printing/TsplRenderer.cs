@@ -100,7 +100,7 @@ public static class TsplRenderer
             var white = TextColor.PrintsWhiteOnThermal(text.Color);
 
             // Fonts the printer does not hold are drawn as a picture when a rasterizer is at hand.
-            if (text.Font.Source != PrintFontSource.Printer && rasterizer is not null)
+            if (text.Font.Source != FontSource.PrinterResident && rasterizer is not null)
             {
                 if (PictureCode.Text(rasterizer, doc, text, value, size, QuarterTurns(text)) is { } placed)
                     Code.Append(PictureCode.Tspl(placed, white));
@@ -110,7 +110,7 @@ public static class TsplRenderer
             }
 
             if (white) Warn($"Text '{Label(text)}': white text in a printer font is not supported in TSPL output yet; printed black. Use a Windows font for white text.");
-            if (text.Font.Source != PrintFontSource.Printer)
+            if (text.Font.Source != FontSource.PrinterResident)
                 // BLOCK only draws the printer's scalable fonts.
                 Warn($"Text '{Label(text)}': {text.Font.Source} fonts are not supported in TSPL output yet; printed with the printer's scalable font.");
             var width = AtLeastOneDot(text.WidthMm);

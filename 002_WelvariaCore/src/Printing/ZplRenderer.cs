@@ -124,7 +124,7 @@ public static class ZplRenderer
 
             // Fonts other than the printer's own are rendered to a monochrome bitmap
             // when a rasterizer is available.
-            if (text.Font.Source != FontSource.ZplBuiltIn && rasterizer != null)
+            if (text.Font.Source != FontSource.PrinterResident && rasterizer != null)
             {
                 // If the rasterizer yields no picture the text is left out, and there is no
                 // fallback to a printer font.
@@ -144,11 +144,11 @@ public static class ZplRenderer
                 TextAlignment.Justify => 'J',
                 _ => 'L',
             };
-            if (text.Font.Source != FontSource.ZplBuiltIn)
+            if (text.Font.Source != FontSource.PrinterResident)
                 Warn($"Text '{Label(text)}': {text.Font.Source} fonts are not supported in ZPL output yet; printed with printer font 0.");
             // Only a built-in family named by a single ASCII letter or digit selects a printer
             // font; every other case uses font 0.
-            char font = text.Font.Source == FontSource.ZplBuiltIn &&
+            char font = text.Font.Source == FontSource.PrinterResident &&
                         text.Font.Family is { Length: 1 } f && char.IsAsciiLetterOrDigit(f[0])
                 ? char.ToUpperInvariant(f[0]) : '0';
             // ^FH is needed so the "_" hex escapes produced by Escape are decoded. ^FR prints the
