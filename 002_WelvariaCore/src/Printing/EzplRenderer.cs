@@ -409,7 +409,7 @@ public static class EzplRenderer
             {
                 // The data is prefixed by its byte count as four digits, which is why the declared
                 // length is byteCount + 4, e.g. 25 bytes → "0025…" and 29.
-                Code.Append(Inv($"W{x},{y},3,2,{barcode.QrErrorCorrection}0,8,{module},{byteCount + 4},0\r\n{byteCount:0000}{value}\r\n"));
+                Code.Append(Inv($"W{x},{y},3,2,{barcode.QrErrorCorrection},8,{module},{byteCount + 4},0\r\n{byteCount:0000}{value}\r\n"));
             }
             else
             {
