@@ -120,7 +120,7 @@ public static partial class DplImporter
                 }
             }
 
-            return _b.Finish(_widthMm, _lengthMm, "<STX>KcLW", "<STX>c or <STX>M", null, includeGaplessRanges: true);
+            return _b.Finish(_widthMm, _lengthMm, "<STX>KcLW", "<STX>c or <STX>M", originAtBottom: true);
         }
 
         // Configuration lines (before the first format, and <STX> lines inside it).

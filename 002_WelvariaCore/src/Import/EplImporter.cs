@@ -129,7 +129,7 @@ public static class EplImporter
                     Math.Round(height * 72m / dpi, 1)),
             };
             if (serial is not null) _b.Bind(obj, serial, null);
-            _b.Add(obj, (Int(p, 0) ?? 0) + _refX, (Int(p, 1) ?? 0) + _refY, Int(p, 2) ?? 0, outline: false);
+            _b.Add(obj, (Int(p, 0) ?? 0) + _refX, (Int(p, 1) ?? 0) + _refY, Int(p, 2) ?? 0);
         }
 
         private void Barcode(string args)
@@ -193,7 +193,7 @@ public static class EplImporter
             // object.
             obj.HeightMm = _b.LinearBarcodeHeight(obj, height);
             if (serial is not null) _b.Bind(obj, serial, null);
-            _b.Add(obj, x, y, Int(p, 2) ?? 0, outline: false);
+            _b.Add(obj, x, y, Int(p, 2) ?? 0);
         }
 
         /// <summary>The digits of an SSCC, with its check digit appended when only 17 are given.</summary>
@@ -259,7 +259,7 @@ public static class EplImporter
             obj.Value = serial is not null ? BarcodeEncoder.ExampleValue(obj.Symbology) : text;
             if (serial is not null) _b.Bind(obj, serial, null);
             // 2D codes are always placed unrotated.
-            _b.Add(obj, (Int(p, 0) ?? 0) + _refX, (Int(p, 1) ?? 0) + _refY, 0, outline: false);
+            _b.Add(obj, (Int(p, 0) ?? 0) + _refX, (Int(p, 1) ?? 0) + _refY, 0);
 
             // Empty options are filtered out above, so x[0] always exists. The prefix match is
             // case-sensitive.

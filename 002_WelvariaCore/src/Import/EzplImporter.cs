@@ -82,7 +82,7 @@ public static class EzplImporter
             }
 
             // Width and length stay null unless ^W, ^Q or ^QD were given.
-            return _b.Finish(_widthMm, _lengthMm, "^W", "^Q", printerGap: null, fitWidthToBody: false);
+            return _b.Finish(_widthMm, _lengthMm, "^W", "^Q");
         }
 
         /// <summary>Settings that can appear before the label format command.</summary>
@@ -570,7 +570,7 @@ public static class EzplImporter
             var (value, source) = Data(payload);
             var dm = new BarcodeObject
             {
-                Symbology = gs1 ? Symbology.GS1DataMatrix : Symbology.DataMatrix,
+                Symbology = gs1 ? Symbology.Gs1DataMatrix : Symbology.DataMatrix,
                 Value = gs1 ? Gs1.FromRaw(value) : value,
                 ModuleWidthMm = _b.Mm(Math.Max(1, Int(p, 2) ?? 2)),
             };

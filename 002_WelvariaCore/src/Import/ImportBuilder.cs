@@ -105,10 +105,10 @@ internal sealed class ImportBuilder
 
     /// <summary>
     /// Bind an object to a named data field, creating the field (with the
-    /// format's value as its sample) if it has none yet; two objects bound to
+    /// format's value, if one is given, as its sample) if it has none yet; two objects bound to
     /// the same name share one field.
     /// </summary>
-    public void Bind(LabelObject obj, string fieldName, string sample)
+    public void Bind(LabelObject obj, string fieldName, string? sample = null)
     {
         // Only the first binding's sample is kept; later binds to the same name leave it
         // unchanged.

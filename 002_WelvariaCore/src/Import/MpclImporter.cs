@@ -279,7 +279,7 @@ public static class MpclImporter
                         // on the value bound later.
                         var size = Math.Max(grid.Columns, grid.Rows ?? grid.Columns);
                         b.ModuleWidthMm = _b.Mm(Math.Max(1, (int)(heightDots / size)));
-                        Editing.BarcodeGeometry.SyncWidth(_b.Doc, b, snapGrid: false);
+                        Editing.BarcodeGeometry.SyncWidth(_b.Doc, b);
                     }
                 }
                 ImportBuilder.PlaceAboutLowerLeft(obj, Units(column), _lengthMm - Units(row), degrees);
@@ -410,7 +410,7 @@ public static class MpclImporter
             // its GS1 form before the data is checked.
             if (data.StartsWith('ñ'))
             {
-                barcode.Symbology = barcode.Symbology == Symbology.DataMatrix ? Symbology.GS1DataMatrix : Symbology.GS1QrCode;
+                barcode.Symbology = barcode.Symbology == Symbology.DataMatrix ? Symbology.Gs1DataMatrix : Symbology.Gs1QrCode;
                 try
                 {
                     data = Barcodes.Gs1.FromRaw(data);

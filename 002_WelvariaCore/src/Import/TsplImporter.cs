@@ -464,7 +464,7 @@ public static partial class TsplImporter
             bool gs1 = data.StartsWith('ñ');
             var obj = new BarcodeObject
             {
-                Symbology = gs1 ? Symbology.DataMatrixGs1 : Symbology.DataMatrix,
+                Symbology = gs1 ? Symbology.Gs1DataMatrix : Symbology.DataMatrix,
                 Value = prompt != null ? BarcodeEncoder.ExampleValue(Symbology.DataMatrix) : gs1 ? Gs1.FromRaw(data) : data,
             };
             int? moduleDots = Option('x');

@@ -109,7 +109,7 @@ public static class ZplImporter
                 case "^LL": _length = Int(p, 0); break;
                 case "^LH": _homeX = Int(p, 0) ?? 0; _homeY = Int(p, 1) ?? 0; break;
                 case "^PO":
-                    Doc.Setup.Orientation = args.Trim().StartsWith('I') ? PrintOrientation.Inverted : PrintOrientation.Normal;
+                    Doc.Setup.Orientation = args.Trim().StartsWith('I') ? PrintOrientation.Rotated180 : PrintOrientation.Normal;
                     break;
                 // Only ^CI28 switches on UTF-8. Any other value goes back to single-byte Latin-1
                 // decoding.

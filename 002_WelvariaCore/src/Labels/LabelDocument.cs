@@ -41,7 +41,7 @@ public enum Symbology
     /// of every later one.
     /// </summary>
     Code128, Code39, Ean13, Ean8, UpcA, UpcE, Itf14, Gs1_128,
-    Gs1DataMatrix, DataMatrix, QrCode, Pdf417, Aztec, Gs1DataBar
+    Gs1DataMatrix, DataMatrix, QrCode, Pdf417, Aztec, Gs1DataBar, Gs1QrCode
 }
 
 /// <summary>QR Code error correction level.</summary>

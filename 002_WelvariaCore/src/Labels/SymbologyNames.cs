@@ -22,6 +22,7 @@ public static class SymbologyNames
         Symbology.Pdf417 => "PDF417",
         Symbology.Aztec => "Aztec",
         Symbology.Gs1DataBar => "GS1 DataBar",
+        Symbology.Gs1QrCode => "GS1 QR Code",
         _ => symbology.ToString()
     };
 }
