@@ -59,7 +59,7 @@ public static class EzplRenderer
         // follow and E prints.
         code.Append(sensing).Append(Inv($"^W{doc.Setup.WidthMm}\r\n")).Append(finish)
             .Append(Inv($"^P{copies}\r\n^L\r\n"));
-        if (doc.Setup.Orientation != LabelOrientation.Normal)
+        if (doc.Setup.Orientation != PrintOrientation.Normal)
         {
             context.Warn($"Label orientation {doc.Setup.Orientation} is not supported in EZPL output yet; printed as Normal.");
         }
@@ -137,7 +137,7 @@ public static class EzplRenderer
 
             // A font the printer doesn't have is rasterized and sent as a picture when a
             // rasterizer is available.
-            if (text.Font.Source != FontSource.TrueType && rasterizer != null)
+            if (text.Font.Source != FontSource.PrinterResident && rasterizer != null)
             {
                 var placed = PictureCode.Text(rasterizer, doc, text, value, points, QuarterTurns(text));
                 if (placed != null)
@@ -409,7 +409,7 @@ public static class EzplRenderer
             {
                 // The data is prefixed by its byte count as four digits, which is why the declared
                 // length is byteCount + 4, e.g. 25 bytes → "0025…" and 29.
-                Code.Append(Inv($"W{x},{y},3,2,{barcode.QrErrorCorrection}0,8,{module},{byteCount + 4},0\r\n{byteCount:0000}{value}\r\n"));
+                Code.Append(Inv($"W{x},{y},3,2,{barcode.QrErrorCorrection},8,{module},{byteCount + 4},0\r\n{byteCount:0000}{value}\r\n"));
             }
             else
             {
