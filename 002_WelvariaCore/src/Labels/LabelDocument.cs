@@ -41,7 +41,7 @@ public enum Symbology
     /// of every later one.
     /// </summary>
     Code128, Code39, Ean13, Ean8, UpcA, UpcE, Itf14, Gs1_128,
-    Gs1DataMatrix, DataMatrix, QrCode, Pdf417, Aztec, Gs1DataBar
+    Gs1DataMatrix, DataMatrix, QrCode, Pdf417, Aztec, Gs1DataBar, Gs1QrCode
 }
 
 /// <summary>QR Code error correction level.</summary>
@@ -71,7 +71,7 @@ public sealed class LabelDocument
     /// <summary>Keys what is kept per label outside the file, such as its serial numbers.</summary>
     public Guid Id { get; init; } = Guid.NewGuid();
 
-    public string Name { get; set; } = "Label";
+    public string Name { get; set; } = "Untitled label";
 
     public LabelSetup Setup { get; init; } = new();
 
