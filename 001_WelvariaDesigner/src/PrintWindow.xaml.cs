@@ -238,7 +238,7 @@ public partial class PrintWindow : Window
         if (MediaPanel is null) return;
         GapLabel.Visibility = GapPanel.Visibility =
             !IsDriver && OutputLanguage == PrinterOutputLanguage.Ezpl
-            && JobMedia.Sensing == MediaSensing.Gap ? Visibility.Visible : Visibility.Collapsed;
+            && JobMedia.Sensing == MediaSensing.PrintersSetting ? Visibility.Visible : Visibility.Collapsed;
         MediaPanel.Visibility = IsDriver ? Visibility.Collapsed : Visibility.Visible;
         var dpi = _doc.Setup.Dpi;
         NoteText.Text = IsDriver
