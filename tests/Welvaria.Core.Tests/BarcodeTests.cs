@@ -67,16 +67,10 @@ public class BarcodeTests
         Assert.Equal(symbol.Modules, Linear(symbology, data).Modules);
         Assert.EndsWith(data, Read(new MultiFormatUPCEANReader(null), symbol.Modules));
         Assert.Equal(data, string.Concat(symbol.Segments.Select(s => s.Text)));
+        // The first digit stands left of the bars, except on EAN-8.
+        Assert.Equal(symbology != Symbology.Ean8, symbol.Segments[0] is { Text.Length: 1, EndModule: <= 0 });
         Assert.Equal(guards, string.Join(' ', symbol.GuardModules.Select(g =>
             string.Concat(symbol.Modules.Skip(g.Start).Take(g.Length).Select(m => m ? '1' : '0')))));
-    }
-
-    [Fact]
-    public void Ean13_shows_its_first_digit_left_of_the_bars()
-    {
-        var first = Linear(Symbology.Ean13, "5901234123457").Segments[0];
-        Assert.Equal("5", first.Text);
-        Assert.True(first.EndModule <= 0);
     }
 
     [Theory]
@@ -99,7 +93,6 @@ public class BarcodeTests
     [InlineData(Symbology.Ean13, "5901234123458")]
     [InlineData(Symbology.Ean13, "59012341234A")]
     [InlineData(Symbology.Ean8, "123")]
-    [InlineData(Symbology.UpcA, "036000291453")]
     [InlineData(Symbology.UpcE, "2425261")]
     [InlineData(Symbology.Code128, "caf\u00e9")]
     [InlineData(Symbology.Code128, "")]

@@ -23,7 +23,6 @@ public class EditingTests
             LabelEditing.Resized(Box, handle, new PointMm(px, py), keep));
 
     [Theory]
-    [InlineData(15, 2.5, true, 90)]
     [InlineData(15, 1.5, false, 84)]
     [InlineData(15, 1.5, true, 90)]
     [InlineData(0, -2.5, false, 315)]

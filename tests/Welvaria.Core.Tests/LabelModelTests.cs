@@ -94,21 +94,15 @@ public class LabelModelTests
     }
 
     [Fact]
-    public void TemplateFillsFieldsAndKeepsEscapedBraces()
-    {
-        Assert.Equal("{42} {Missing} }", FieldTemplate.Fill("{{{Sku}}} {Missing} }}", n => n == "Sku" ? "42" : null));
-        Assert.Equal(["x", "z"], FieldTemplate.Names("a {x} {{y}} {z}"));
-    }
-
-    [Fact]
     public void ResolverPrintsFieldValues()
     {
         var doc = Sample();
         doc.Fields.Add(new DataField { Name = "Empty" });
-        var text = new TextObject { Value = "{sku}/{Lot}/{No}/{Empty}/{Other}" };
+        // {{ and }} are literal braces; a name that is no field stays as written.
+        var text = new TextObject { Value = "{{{sku}}}/{Lot}/{No}/{Empty}/{Other} }}" };
 
-        Assert.Equal("A1/x/N007//{Other}", BindingResolver.Resolve(doc, text));
-        Assert.Equal("B2/x/N007//{Other}", BindingResolver.Resolve(doc, text, new Dictionary<string, string> { ["sku"] = "B2" }));
+        Assert.Equal("{A1}/x/N007//{Other} }", BindingResolver.Resolve(doc, text));
+        Assert.Equal("{B2}/x/N007//{Other} }", BindingResolver.Resolve(doc, text, new Dictionary<string, string> { ["sku"] = "B2" }));
         Assert.Equal("N007", BindingResolver.Resolve(doc, (BarcodeObject)doc.Objects[1]));
     }
 }

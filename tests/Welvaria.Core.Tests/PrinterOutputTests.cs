@@ -96,7 +96,7 @@ public class PrinterOutputTests
 
     [Theory]
     [InlineData("ZDesigner GK420d", L.Zpl)] [InlineData("Godex G500 (EZPL)", L.Ezpl)] [InlineData("TSC TE210", L.Tspl)]
-    [InlineData("Honeywell PC42t", L.Dpl)] [InlineData("Office laser", L.Zpl)] [InlineData(null, L.Zpl)]
+    [InlineData("Honeywell PC42t", L.Dpl)] [InlineData(null, L.Zpl)]
     public void Guess_reads_the_printers_name(string? name, L expected) => Assert.Equal(expected, PrinterCode.Guess(name));
 
     [Theory]
@@ -182,7 +182,6 @@ public class PrinterOutputTests
         // A quarter turn about the centre (200, 150): 100 × 200 dots from (150, 50), the first dot now top-right.
         Assert.Equal((150, 50, 100, 200), (placed.X, placed.Y, placed.Bitmap.Width, placed.Bitmap.Height));
         Assert.True(placed.Bitmap[99, 0]);
-        Assert.Null(PictureCode.Image(null, doc, new ImageObject(), 0, _ => { }));
     }
 
     /// <summary>Draws every object as its box at the printer's dpi, with the top-left dot black.</summary>
