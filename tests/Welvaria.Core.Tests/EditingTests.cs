@@ -8,7 +8,7 @@ public class EditingTests
     private static readonly ObjectBox Box = new(0, 0, 10, 5, 0);
 
     [Fact]
-    public void MoveSnapsToTheGrid()
+    public void Move_snaps_to_the_grid()
         => Assert.Equal(new ObjectBox(1, -2.1m, 10, 5, 0), LabelEditing.Moved(Box, 1.04, -2.06));
 
     [Theory]
@@ -17,7 +17,7 @@ public class EditingTests
     [InlineData(EditHandle.NW, -4, -1, true, -4, -2, 14, 7)]
     [InlineData(EditHandle.E, 14, 6, true, 0, 0, 14, 5)]
     [InlineData(EditHandle.NW, 20, 20, false, 9.5, 4.5, 0.5, 0.5)]
-    public void ResizeKeepsAspectOnACorner(EditHandle handle, double px, double py, bool keep,
+    public void Resize_keeps_aspect_on_a_corner(EditHandle handle, double px, double py, bool keep,
         double x, double y, double w, double h)
         => Assert.Equal(new ObjectBox((decimal)x, (decimal)y, (decimal)w, (decimal)h, 0),
             LabelEditing.Resized(Box, handle, new PointMm(px, py), keep));
@@ -26,11 +26,11 @@ public class EditingTests
     [InlineData(15, 1.5, false, 84)]
     [InlineData(15, 1.5, true, 90)]
     [InlineData(0, -2.5, false, 315)]
-    public void RotateFollowsThePointer(double px, double py, bool snap, double degrees)
+    public void Rotate_follows_the_pointer(double px, double py, bool snap, double degrees)
         => Assert.Equal((decimal)degrees, LabelEditing.Rotated(Box, new PointMm(px, py), snap).Rotation);
 
     [Fact]
-    public void LineEndsMove()
+    public void Line_ends_move()
     {
         var line = new ObjectBox(0, 0, 10, 0, 0);
         Assert.Equal(new ObjectBox(2, 2, 8, -2, 0), LabelEditing.LineEndMoved(line, EditHandle.LineStart, new(2, 2), false));
@@ -38,7 +38,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void HitTestAndBandSelect()
+    public void Hit_test_and_band_select()
     {
         var doc = new LabelDocument();
         var under = new ShapeObject { WidthMm = 10, HeightMm = 10 };
@@ -59,7 +59,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void ZOrderBringsToFrontAndSendsToBack()
+    public void Z_order_brings_to_front_and_sends_to_back()
     {
         LabelObject a = new ShapeObject(), b = new ShapeObject(), c = new ShapeObject();
         var doc = new LabelDocument { Objects = [a, b, c] };
@@ -72,7 +72,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void PasteIntoAnotherLabelBringsFieldsAndPictures()
+    public void Paste_into_another_label_brings_fields_and_pictures()
     {
         var source = LabelModelTests.Sample();
         var target = new LabelDocument();
@@ -91,7 +91,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void DuplicateAddsObjectsButNoFieldsOrPictures()
+    public void Duplicate_adds_objects_but_no_fields_or_pictures()
     {
         var doc = LabelModelTests.Sample();
         var copies = ObjectClipboard.Duplicate(doc, doc.Objects.Take(3).ToList());
@@ -104,7 +104,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void UndoRedoAndDirtyMark()
+    public void Undo_redo_and_dirty_mark()
     {
         var doc = LabelModelTests.Sample();
         var history = new UndoHistory(doc);
@@ -125,7 +125,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void FieldsAddRenameAndRemoveWithBoundObjects()
+    public void Fields_add_rename_and_remove_with_bound_objects()
     {
         var doc = new LabelDocument();
         var first = LabelFields.Add(doc);

@@ -205,14 +205,14 @@ public class ImportTests
     }
 
     [Fact]
-    public void UnknownTextIsRefused()
+    public void Unknown_text_is_refused()
     {
         Assert.Equal(PrinterLanguageKind.Unknown, PrinterLanguage.Detect("Hello, world"));
         Assert.Throws<FormatException>(() => PrinterLanguage.Import("Hello, world", 203, "Test"));
     }
 
     [Fact]
-    public void TwoZplLabelsImportTheFirst()
+    public void Two_zpl_labels_import_the_first()
     {
         var r = PrinterLanguage.Import("^XA^FO10,10^A0N,20,20^FDFirst^FS^XZ\n^XA^FO10,10^A0N,20,20^FDSecond^FS^XZ", 203, "Test");
         Assert.Equal("First", Assert.IsType<TextObject>(Assert.Single(r.Document.Objects)).Value);

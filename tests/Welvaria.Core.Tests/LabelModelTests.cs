@@ -41,7 +41,7 @@ public class LabelModelTests
     }
 
     [Fact]
-    public void SavedLabelOpensEqual()
+    public void Saved_label_opens_equal()
     {
         var json = LabelImages.Serialize(Sample());
         var back = LabelSerializer.Deserialize(json);
@@ -60,7 +60,7 @@ public class LabelModelTests
     [InlineData("{\"objects\": [{\"type\": \"star\"}]}")]
     [InlineData("{\"name\": ")]
     [InlineData("null")]
-    public void NewerOrBrokenFileIsRefused(string json)
+    public void Newer_or_broken_file_is_refused(string json)
         => Assert.Throws<LabelFormatException>(() => LabelSerializer.Deserialize(json));
 
     [Theory]
@@ -72,7 +72,7 @@ public class LabelModelTests
     [InlineData(PromptFormat.Number, "", "12x", "Lot must be a number.")]
     [InlineData(PromptFormat.Date, "", "31/12/2024", null)]
     [InlineData(PromptFormat.Date, "", "2024-12-31", "Lot must be a date written dd/MM/yyyy.")]
-    public void PromptAnswerIsChecked(PromptFormat format, string choices, string value, string? problem)
+    public void Prompt_answer_is_checked(PromptFormat format, string choices, string value, string? problem)
     {
         var field = new DataField
         {
@@ -87,14 +87,14 @@ public class LabelModelTests
     }
 
     [Fact]
-    public void SerialNumberIsFormatted()
+    public void Serial_number_is_formatted()
     {
         Assert.Equal("A-0042/X", new SerialSettings { Prefix = "A-", Digits = 4, Suffix = "/X" }.Format(42));
         Assert.Equal("1234", new SerialSettings { Digits = 2 }.Format(1234));
     }
 
     [Fact]
-    public void ResolverPrintsFieldValues()
+    public void Resolver_prints_field_values()
     {
         var doc = Sample();
         doc.Fields.Add(new DataField { Name = "Empty" });

@@ -13,7 +13,7 @@ public sealed class LocalFilesTests : IDisposable
     private string In(string name) => Path.Combine(_dir, "shared", name);
 
     [Fact]
-    public void UsersSignInChangeAndKeepAnAdmin()
+    public void Users_sign_in_change_and_keep_an_admin()
     {
         var users = new UserStore(In("users.json"));
         var first = users.Add("Ann", "secret1", false, UserRights.Print);
@@ -35,7 +35,7 @@ public sealed class LocalFilesTests : IDisposable
     }
 
     [Fact]
-    public void SerialCountersReserveARun()
+    public void Serial_counters_reserve_a_run()
     {
         var doc = new LabelDocument();
         doc.Fields.Add(new DataField
@@ -51,7 +51,7 @@ public sealed class LocalFilesTests : IDisposable
     }
 
     [Fact]
-    public void PrintLogReadsNewestFirstAndExportsCsv()
+    public void Print_log_reads_newest_first_and_exports_csv()
     {
         var log = new PrintLog(In("log.jsonl"));
         log.Add(new(DateTime.UtcNow.AddDays(-1), "Ann", "Crate", "c.lwl", "P1", "ZPL", 2, "", "1-2", "Printed"));
@@ -71,7 +71,7 @@ public sealed class LocalFilesTests : IDisposable
     [InlineData(10.5, 25.0, 5, false)]
     [InlineData(30.0, null, 0, true)]
     [InlineData(45.0, null, 0, true)]
-    public void TestBuildCountsDaysLeftAndExpires(double daysSinceBuild, double? lastSeenDays, int daysLeft, bool expired)
+    public void Test_build_counts_days_left_and_expires(double daysSinceBuild, double? lastSeenDays, int daysLeft, bool expired)
     {
         var built = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         var status = TestBuild.Check(built, 30, built.AddDays(daysSinceBuild), built.AddDays(lastSeenDays ?? 0));
