@@ -17,8 +17,9 @@ public partial class App : Application
     private const UserRights AllRights =
         UserRights.Design | UserRights.Print | UserRights.ChooseData | UserRights.ResetSerials | UserRights.ViewPrintLog;
 
-    /// <summary>Where this test build stands, or null for a full build.</summary>
-    public static TestBuildStatus? TestBuild { get; private set; }
+    /// <summary>Where this test build stands now, or null for a full build.</summary>
+    public static TestBuildStatus? TestBuild =>
+        Welvaria.Core.Licensing.TestBuild.Check(BuildInfo.BuiltUtc, BuildInfo.TestDays, DateTime.UtcNow, DesignerSettings.LastSeenUtc);
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -26,7 +27,6 @@ public partial class App : Application
 
         var now = DateTime.UtcNow;
         var lastSeen = DesignerSettings.LastSeenUtc;
-        TestBuild = Welvaria.Core.Licensing.TestBuild.Check(BuildInfo.BuiltUtc, BuildInfo.TestDays, now, lastSeen);
         // The latest time seen is kept, so turning the clock back gives a test build no more days.
         DesignerSettings.LastSeenUtc = lastSeen > now ? lastSeen : now;
 
