@@ -87,6 +87,7 @@ public sealed class DataTests : IDisposable
     [Theory]
     [InlineData("DELETE FROM items")]
     [InlineData("SELECT sku FROM items; DROP TABLE items")]
+    [InlineData("SELECT '--' AS a; DROP TABLE items")]
     [InlineData("SELECT sku FROM items WHERE sku = @sku")]
     public async Task Only_a_single_select_with_all_its_values_runs(string query)
     {

@@ -104,6 +104,7 @@ public class ImportTests
             BARCODE 20,80,"EAN13",50,1,0,2,4,"590123412345"
             BOX 10,10,396,193,2
             BAR 20,150,300,3
+            QRCODE 300,100,M,4,M,0,"N123!B0005hello"
             PRINT 1
             """, 50m, 25m);
         Assert.Equal("Hello", At<TextObject>(r, 0, 2.502m, 3.754m, 10.01m, 3.003m).Value);
@@ -112,6 +113,8 @@ public class ImportTests
         Assert.Equal(("NAME", "NAME"), (name.Value, name.FieldName));
         Barcode(r, 2, 2.502m, 10.01m, 7.82m, Symbology.Ean13, "590123412345", null);
         BoxAndLine(r, 3, 4);
+        // Manual QR data: the mode letters go, and a byte-mode switch takes its length with it.
+        Barcode(r, 5, 37.537m, 12.512m, 10.51m, Symbology.QrCode, "123hello", null);
         Assert.Equal("NAME", Assert.Single(r.Document.Fields).Name);
         Assert.Equal(["Skipped: printer settings (×2)."], r.Notes);
     }
@@ -180,11 +183,13 @@ public class ImportTests
             B,2,12,V,20,20,8,8,40,0,L,0|
             B,3,30,V,40,160,36,0,30,0,L,0|
             L,S,60,20,60,180,3,""|
-            Q,5,5,95,195,2,""|}
+            Q,5,5,95,195,2,""|
+            B,4,12,V,60,20,8,8,40,0,L,0|}
             {B,1,N,1|
             1,"Widget"|
             2,"ABC-123"|
-            3,"MA,~~10109501101530003"|}
+            3,"MA,~~10109501101530003"|
+            4,"~~10109501101530003"|}
             """, 50.8m, 25.4m);
         Assert.Equal("SHIP", r.Document.Name);
         var widget = At<TextObject>(r, 0, 5.08m, 4.867m, 12.762m, 2.753m);
@@ -195,7 +200,9 @@ public class ImportTests
         Barcode(r, 3, 40.64m, 7.62m, 7.62m, Symbology.Gs1QrCode, "https://labels.example", "Field 3");
         Assert.Equal(0.375m, At<LineObject>(r, 4, 5.08m, 9.785m, 40.64m, 0).StrokeMm);
         Assert.Equal(0.25m, At<ShapeObject>(r, 5, 1.27m, 1.27m, 48.26m, 22.86m).StrokeMm);
-        Assert.Equal(["Widget", "ABC-123", null], r.Document.Fields.Select(f => f.SampleValue));
+        // A Code 128 field whose data opens with FNC1 is GS1-128.
+        Barcode(r, 6, 5.08m, 0.025m, 10.135m, Symbology.Gs1_128, "(01)09501101530003", "Field 4");
+        Assert.Equal(["Widget", "ABC-123", null, "(01)09501101530003"], r.Document.Fields.Select(f => f.SampleValue));
         Assert.Equal([
             "Batch data '(01)09501101530003' does not fit the GS1 QR Code barcode (Gs1QrCode barcodes are not supported yet.); an example value is shown.",
             "Skipped: incrementing fields (option 60).",

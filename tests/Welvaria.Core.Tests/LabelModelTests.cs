@@ -102,6 +102,7 @@ public class LabelModelTests
         var text = new TextObject { Value = "{{{sku}}}/{Lot}/{No}/{Empty}/{Other} }}" };
 
         Assert.Equal("{A1}/x/N007//{Other} }", BindingResolver.Resolve(doc, text));
+        Assert.Equal("{A1}/x/N007//{Other} }", BindingResolver.Resolve(doc, new TextObject { FieldName = "", Value = text.Value }));
         Assert.Equal("{B2}/x/N007//{Other} }", BindingResolver.Resolve(doc, text, new Dictionary<string, string> { ["sku"] = "B2" }));
         Assert.Equal("N007", BindingResolver.Resolve(doc, (BarcodeObject)doc.Objects[1]));
     }

@@ -55,7 +55,7 @@ public class ObjectsAndChecksTests
     public void A_tap_adds_a_named_object_of_default_size_inside_the_label(
         NewObjectKind kind, double x, double y, string name, double ex, double ey, double ew, double eh)
     {
-        var doc = new LabelDocument { Objects = { new TextObject { Name = "Text 1" }, new TextObject { Name = "Text 3" } } };
+        var doc = new LabelDocument { Objects = { new TextObject { Name = "Text 1" }, new TextObject { Name = "Text 3" }, new TextObject { Name = "Rectangle 99999999999" }, new TextObject { Name = "Ellipse \u0663" } } };
         var obj = ObjectFactory.Create(kind, new(x, y), new(x + 0.5, y + 0.5), doc);
         Assert.Equal((name, (decimal)ex, (decimal)ey, (decimal)ew, (decimal)eh), (obj.Name, obj.X, obj.Y, obj.WidthMm, obj.HeightMm));
     }
@@ -126,5 +126,15 @@ public class ObjectsAndChecksTests
         };
         change();
         Assert.Equal(code, Assert.Single(LabelValidator.Validate(doc)).Code);
+    }
+
+    [Fact]
+    public void Scanning_advice_blocks_only_under_gs1_compliance()
+    {
+        var doc = Clean();
+        doc.Objects[1].X = 1;
+        Assert.Equal(IssueSeverity.Warning, Assert.Single(LabelValidator.Validate(doc)).Severity);
+        doc.Setup.Compliance = ComplianceMode.Gs1;
+        Assert.Equal(IssueSeverity.Error, Assert.Single(LabelValidator.Validate(doc)).Severity);
     }
 }

@@ -95,6 +95,16 @@ public class PrinterOutputTests
     }
 
     [Theory]
+    [InlineData(L.Tspl, "\"128M\"", "BAR ")] [InlineData(L.Ezpl, "BQ2,", "Lo,")]
+    public void Gs1_128_data_that_reads_as_a_printer_code_is_drawn_as_bars(L language, string command, string bar)
+    {
+        var doc = Label(203, new BarcodeObject { Symbology = Symbology.Gs1_128, WidthMm = 90, HeightMm = 12, Value = "(10)A&B!1" });
+        var code = PrinterCode.Render(language, doc, Record, 1, Options()).Code;
+        Assert.DoesNotContain(command, code);
+        Assert.Contains(bar, code);
+    }
+
+    [Theory]
     [InlineData("ZDesigner GK420d", L.Zpl)] [InlineData("Godex G500 (EZPL)", L.Ezpl)] [InlineData("TSC TE210", L.Tspl)]
     [InlineData("Honeywell PC42t", L.Dpl)] [InlineData(null, L.Zpl)]
     public void Guess_reads_the_printers_name(string? name, L expected) => Assert.Equal(expected, PrinterCode.Guess(name));

@@ -101,9 +101,10 @@ public static partial class DatabaseSource
     /// <summary>THROWS IF `query` ISN'T A SINGLE SELECT statement (leading comments allowed).</summary>
     public static void CheckQuery(string query)
     {
-        // Comments become a space so the tokens on either side stay apart. Trailing semicolons are
-        // dropped, so "SELECT 1;" passes.
-        string sql = Comments().Replace(query, " ").Trim().TrimEnd(';').Trim();
+        // Comments become a space so the tokens on either side stay apart. Literals are matched in
+        // the same left-to-right pass and emptied, so a '--' or '/*' inside one starts no comment.
+        // Trailing semicolons are dropped, so "SELECT 1;" passes.
+        string sql = StringsOrComments().Replace(query, m => m.Value[0] == '\'' ? "''" : " ").Trim().TrimEnd(';').Trim();
         if (sql.Length == 0) throw new FormatException("Enter a query, e.g. SELECT Batch, Expiry FROM Labels.");
         if (!StartsWithSelect().IsMatch(sql)) throw new FormatException("Only SELECT queries can be used for printing; welvaria never changes the database.");
         // Semicolons inside string literals are emptied out first, so "WHERE Note = 'a;b'" passes.
@@ -202,4 +203,8 @@ public static partial class DatabaseSource
     // SQL STRING LITERALS, with '' as an escaped quote inside.
     [GeneratedRegex(@"'(?:[^']|'')*'")]
     private static partial Regex Strings();
+
+    // WHICHEVER OF A STRING LITERAL OR A COMMENT STARTS FIRST.
+    [GeneratedRegex(@"'(?:[^']|'')*'|--[^\r\n]*|/\*.*?\*/", RegexOptions.Singleline)]
+    private static partial Regex StringsOrComments();
 }

@@ -97,7 +97,7 @@ public static class LabelData
     /// excluded whatever the data holds.</summary>
     public static IReadOnlyList<string> MissingColumns(LabelDocument doc, DataTable table) =>
         doc.Objects.OfType<IBindable>()
-            .SelectMany(o => o.FieldName is { } f ? new[] { f }
+            .SelectMany(o => o.FieldName is { Length: > 0 } f ? new[] { f }
                 : FieldTemplate.Names(o.Value).Where(n => IsField(doc, n)))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Where(f => !doc.Fields.Any(d => d.Source != FieldSource.Data &&

@@ -123,11 +123,12 @@ public static partial class ObjectFactory
     public static string NextName(string prefix, IEnumerable<LabelObject> existing)
     {
         // Only names of the form "word number" with exactly this prefix count. "Text 1" and "Text
-        // 3" give "Text 4", so gaps aren't reused; with no match the result is "Text 1".
+        // 3" give "Text 4", so gaps aren't reused; with no match the result is "Text 1". A number
+        // that isn't a plain int (too large, or in other digits) counts as 0.
         int highest = existing
             .Select(o => o.Name is { } n ? NumberedName().Match(n) : null)
             .Where(m => m is { Success: true } && m.Groups[1].Value == prefix)
-            .Select(m => int.Parse(m!.Groups[2].Value))
+            .Select(m => int.TryParse(m!.Groups[2].Value, out int n) ? n : 0)
             .DefaultIfEmpty(0)
             .Max();
         return $"{prefix} {highest + 1}";

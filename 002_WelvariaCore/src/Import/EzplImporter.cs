@@ -705,7 +705,7 @@ public static class EzplImporter
         /// </summary>
         private static (string Value, int Index) DataLines(string[] lines, int index, int length)
         {
-            if (index + 1 >= lines.Length)
+            if (index + 1 >= lines.Length || lines[index + 1].Trim() == "E")
             {
                 return ("", index);
             }

@@ -406,11 +406,11 @@ public static class MpclImporter
         {
             if (data == null) return null;
             if (barcode.Symbology == Symbology.QrCode) (barcode.QrErrorCorrection, data) = QrData(data);
-            // Text turns "~~1" into 'ñ'. A leading 'ñ' therefore switches a DataMatrix symbol to
-            // its GS1 form before the data is checked.
-            if (data.StartsWith('ñ'))
+            // Text turns "~~1" into 'ñ'. A leading 'ñ' therefore switches a DataMatrix, QR or Code
+            // 128 symbol to its GS1 form before the data is checked.
+            if (data.StartsWith('ñ') && barcode.Symbology is Symbology.DataMatrix or Symbology.QrCode or Symbology.Code128)
             {
-                barcode.Symbology = barcode.Symbology == Symbology.DataMatrix ? Symbology.Gs1DataMatrix : Symbology.Gs1QrCode;
+                barcode.Symbology = barcode.Symbology switch { Symbology.DataMatrix => Symbology.Gs1DataMatrix, Symbology.QrCode => Symbology.Gs1QrCode, _ => Symbology.Gs1_128 };
                 try
                 {
                     data = Barcodes.Gs1.FromRaw(data);

@@ -30,8 +30,8 @@ public static partial class TsplImporter
         _ => null,
     };
 
-    /// <summary>QR mode switches inside manual-mode data.</summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"![NABK]")]
+    /// <summary>QR mode switches inside manual-mode data; a switch to byte mode carries its four digit length.</summary>
+    [System.Text.RegularExpressions.GeneratedRegex(@"!(?:B[0-9]{4}|[NABK])")]
     private static partial Regex ModeSwitch();
 
     /// <summary>
@@ -259,7 +259,8 @@ public static partial class TsplImporter
                 _b.Bind(obj, prompt);
             }
 
-            int x = Int(a, 0) ?? 0, y = Int(a, 1) ?? 0;
+            // The origin in effect now is added here, since a later REFERENCE changes _refX/_refY.
+            int x = (Int(a, 0) ?? 0) + _refX, y = (Int(a, 1) ?? 0) + _refY;
             // TEXT x marks the alignment point, so centred or right-aligned text starts half or
             // all of its width to the left. BLOCK x is always the left edge.
             decimal anchor = !block ? obj.Alignment switch { TextAlignment.Center => 0.5m, TextAlignment.Right => 1m, _ => 0m } : 0m;
@@ -269,8 +270,8 @@ public static partial class TsplImporter
                 // right-aligned text 20 mm wide at 90°, left stays at x and top moves up by 20 mm.
                 double rad = (double)degrees * System.Math.PI / 180;
                 decimal tw = obj.WidthMm * anchor;
-                decimal left = _b.Mm(x + _refX) - tw * (decimal)System.Math.Cos(rad);
-                decimal top = _b.Mm(y + _refY) - tw * (decimal)System.Math.Sin(rad);
+                decimal left = _b.Mm(x) - tw * (decimal)System.Math.Cos(rad);
+                decimal top = _b.Mm(y) - tw * (decimal)System.Math.Sin(rad);
                 ImportBuilder.PlaceAboutTopLeft(obj, left, top, degrees);
             });
         }
@@ -358,7 +359,8 @@ public static partial class TsplImporter
                 _b.Bind(obj, prompt);
             }
             decimal degrees = Dec(a, 5) ?? 0;
-            _b.AddDeferred(obj, obj => ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(tx + _refX), _b.Mm(ty + _refY), degrees));
+            int left = tx + _refX, top = ty + _refY;
+            _b.AddDeferred(obj, obj => ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(left), _b.Mm(top), degrees));
         }
 
         /// <summary>! followed by a three digit value selects a Code 128 subset or, for 102, FNC1.
@@ -429,9 +431,9 @@ public static partial class TsplImporter
             {
                 _b.Bind(obj, prompt);
             }
-            int x = Int(a, 0) ?? 0, y = Int(a, 1) ?? 0;
+            int x = (Int(a, 0) ?? 0) + _refX, y = (Int(a, 1) ?? 0) + _refY;
             decimal degrees = Dec(a, 5) ?? 0;
-            _b.AddDeferred(obj, obj => ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(x + _refX), _b.Mm(y + _refY), degrees));
+            _b.AddDeferred(obj, obj => ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(x), _b.Mm(y), degrees));
         }
 
         private void DataMatrix(System.Collections.Generic.List<string> a)
@@ -474,7 +476,7 @@ public static partial class TsplImporter
             {
                 _b.Bind(obj, prompt);
             }
-            int x = Int(a, 0) ?? 0, y = Int(a, 1) ?? 0;
+            int x = (Int(a, 0) ?? 0) + _refX, y = (Int(a, 1) ?? 0) + _refY;
             decimal degrees = Option('r') ?? 0;
             _b.AddDeferred(obj, obj =>
             {
@@ -486,7 +488,7 @@ public static partial class TsplImporter
                 int sizeIndex = BarcodeGeometry.Symbol(_b.Doc, barcode)?.Columns ?? 20;
                 barcode.ModuleWidthMm = _b.Mm(moduleDots ?? System.Math.Max(1, areaDots / sizeIndex));
                 BarcodeGeometry.SyncWidth(_b.Doc, barcode);
-                ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(x + _refX), _b.Mm(y + _refY), degrees);
+                ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(x), _b.Mm(y), degrees);
             });
         }
 

@@ -15,7 +15,7 @@ public static class BindingResolver
         IReadOnlyDictionary<string, string>? data = null)
     {
         // With no data and no matching field, obj.Value is printed as it is.
-        var text = obj.FieldName is { } field
+        var text = obj.FieldName is { Length: > 0 } field
             // Simple binding: the object says exactly what it shows - the rest
             // of its own wording never applies to a value from a field.
             ? FieldValue(doc, field, data) ?? obj.Value

@@ -74,7 +74,7 @@ public static class LabelSerializer
     {
         var list = objects.ToList();
         var names = list.OfType<IBindable>()
-            .SelectMany(b => b.FieldName is { } f ? [f] : FieldTemplate.Names(b.Value))
+            .SelectMany(b => b.FieldName is { Length: > 0 } f ? [f] : FieldTemplate.Names(b.Value))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         return SerializeObjects(new ObjectsEnvelope
         {
@@ -93,13 +93,14 @@ public static class LabelSerializer
         try
         {
             var env = JsonSerializer.Deserialize<ObjectsEnvelope>(json, Options);
-            // Only JsonException becomes null here. Text that parses but has another Format or a
-            // newer schema is also rejected as null.
+            // JsonException, and NotSupportedException for an object without its type, become null
+            // here. Text that parses but has another Format or a newer schema is also rejected as
+            // null.
             return env is not null && env.Format == ObjectsFormat
                 && env.SchemaVersion <= 1
                     ? env : null;
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or NotSupportedException)
         {
             return null;
         }

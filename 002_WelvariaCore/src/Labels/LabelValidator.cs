@@ -212,9 +212,9 @@ public static class LabelValidator
     private static void CheckScanning(LabelDocument doc, BarcodeObject barcode, string name, List<ValidationIssue> issues)
     {
         var gs1 = doc.Setup.Compliance == ComplianceMode.Gs1;
-        // Under GS1 compliance every scanning issue is a warning; otherwise each one is an error.
+        // Under GS1 compliance every scanning issue is an error; otherwise each one is a warning.
         ValidationIssue Issue(string code, string message) =>
-            new(gs1 ? IssueSeverity.Warning : IssueSeverity.Error, code, message, barcode.Id);
+            new(gs1 ? IssueSeverity.Error : IssueSeverity.Warning, code, message, barcode.Id);
 
         // Decimal remainder: 45 % 90 = 45 fails, while -90 and 270 give 0 and pass.
         if (barcode.Rotation % 90m != 0)

@@ -158,7 +158,7 @@ public sealed class UserStore
         Update(users =>
         {
             // Removing a name that is not there changes nothing.
-            users.RemoveAll(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase));
+            users.RemoveAll(u => string.Equals(u.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
             KeepAnAdmin(users);
         });
     }

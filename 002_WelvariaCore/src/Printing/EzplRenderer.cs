@@ -270,6 +270,12 @@ public static class EzplRenderer
             }
             else if (barcode.Symbology == Symbology.Gs1_128)
             {
+                // Element data with a literal & code is drawn module by module, as for Code 128.
+                if (HasAmpersandCode(value))
+                {
+                    BarsAsGraphics(barcode, linear, x, y, rotation, module, barHeight, height);
+                    return;
+                }
                 var encoded = Code128.Encode(Gs1.ToCode128Data(Gs1.Parse(value)));
                 // The printer's own text line is off here (0); the readable GS1 string is drawn
                 // separately below.
@@ -425,6 +431,8 @@ public static class EzplRenderer
         {
             var rows = symbol.RowCount;
             var cols = symbol.Columns;
+            // On a quarter turn the drawn grid has cols rows and rows columns.
+            var (outRows, outCols) = turns % 2 == 1 ? (cols, rows) : (rows, cols);
             var x = Dots(barcode.X);
             var y = Dots(barcode.Y);
             // On a quarter turn the box's width and height swap, so the symbol is centred on the
@@ -433,13 +441,13 @@ public static class EzplRenderer
             {
                 // The symbol is centred on the object's box, e.g. a 21-column symbol with 4-dot
                 // modules spans 84 dots and starts 42 dots left of the centre.
-                x = Dots(barcode.X + barcode.WidthMm / 2m) - cols * module / 2;
-                y = Dots(barcode.Y + barcode.HeightMm / 2m) - rows * module / 2;
+                x = Dots(barcode.X + barcode.WidthMm / 2m) - outCols * module / 2;
+                y = Dots(barcode.Y + barcode.HeightMm / 2m) - outRows * module / 2;
             }
 
-            for (var row = 0; row < rows; row++)
+            for (var row = 0; row < outRows; row++)
             {
-                for (var col = 0; col < cols;)
+                for (var col = 0; col < outCols;)
                 {
                     if (!ModuleAt(row, col))
                     {
@@ -447,7 +455,7 @@ public static class EzplRenderer
                         continue;
                     }
                     var start = col;      // first dark module of this run, in symbol columns
-                    while (col < cols && ModuleAt(row, col))
+                    while (col < outCols && ModuleAt(row, col))
                     {
                         col++;
                     }

@@ -200,6 +200,11 @@ public static class TsplRenderer
                     // TSPL's UPC-E only takes number system 0; the others are drawn as bars.
                     BarsAsGraphics(barcode, linear, x, y, turns, module, barHeight, height);
                     break;
+                // A '!' in the element data would read as the escape too, so such values are drawn
+                // as bars.
+                case Symbology.Gs1_128 when value.Contains('!'):
+                    BarsAsGraphics(barcode, linear, x, y, turns, module, barHeight, height);
+                    break;
                 case Symbology.Gs1_128:
                     // GS1-128 is Code 128 whose first codeword is FNC1.
                     var gs1 = Code128.Encode(Gs1.ToCode128Data(Gs1.Parse(value)));
@@ -266,10 +271,12 @@ public static class TsplRenderer
             var cols = symbol.Columns;
             var x = Dots(barcode.X);
             var y = Dots(barcode.Y);
-            // Odd turns recentre the symbol on the object's box centre. A 180° turn keeps the
-            // top-left corner, since the extent is unchanged.
+            // Odd turns recentre the symbol on the object's box centre, and the drawn grid has cols
+            // rows and rows columns. A 180° turn keeps the top-left corner, since the extent is
+            // unchanged.
             if (turns % 2 == 1)
             {
+                (rows, cols) = (cols, rows);
                 x = Dots(barcode.X + barcode.WidthMm / 2) - cols * module / 2;
                 y = Dots(barcode.Y + barcode.HeightMm / 2) - rows * module / 2;
             }

@@ -294,7 +294,9 @@ public static class ZplRenderer
         private void MatrixAsGraphics(BarcodeObject barcode, MatrixSymbol symbol, int quarterTurns, int module)
         {
             int rows = symbol.RowCount, cols = symbol.Columns, turns = quarterTurns;
-            int originalWidth = cols * module;
+            // On a quarter turn the drawn grid has cols rows and rows columns.
+            var (outRows, outCols) = turns % 2 == 1 ? (cols, rows) : (rows, cols);
+            int originalWidth = outCols * module;
             int baseX = Dots(barcode.X);
             int x, y = Dots(barcode.Y);
             x = baseX;
@@ -303,17 +305,17 @@ public static class ZplRenderer
             if (turns % 2 == 1)
             {
                 x = Dots(barcode.X + barcode.WidthMm / 2) - originalWidth / 2;
-                y = Dots(barcode.Y + barcode.HeightMm / 2) - rows * module / 2;
+                y = Dots(barcode.Y + barcode.HeightMm / 2) - outRows * module / 2;
             }
-            for (int r = 0; r < rows; r++)
+            for (int r = 0; r < outRows; r++)
             {
-                for (int c = 0; c < cols;)
+                for (int c = 0; c < outCols;)
                 {
                     var (sourceRow, sourceCol) = ToSource(r, c);
                     if (!symbol.Modules[sourceRow, sourceCol]) { c++; continue; }
                     // Each horizontal run of dark modules in the turned grid becomes one box.
                     int start = c;
-                    while (c < cols && symbol.Modules[ToSource(r, c).Row, ToSource(r, c).Col]) c++;
+                    while (c < outCols && symbol.Modules[ToSource(r, c).Row, ToSource(r, c).Col]) c++;
                     int runWidth = (c - start) * module;
                     // A thickness of at least the box's smaller side makes ^GB draw a solid box.
                     Zpl.Append(Inv($"^FO{x + start * module},{y + r * module}^GB{runWidth},{module},{Math.Min(runWidth, module)},B,0^FS\n"));
