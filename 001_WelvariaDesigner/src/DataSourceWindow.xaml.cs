@@ -64,6 +64,11 @@ public partial class DataSourceWindow : Window
         // once, by the explicit call below.
         FileBox.TextChanged += (_, _) => FileChanged();
         FileChanged();
+        // Changing what is read drops the preview, as FileChanged and Query_Changed do, so OK
+        // only takes a table loaded from the settings on screen.
+        SheetBox.SelectionChanged += (_, _) => SetTable(null);
+        HeaderBox.Click += (_, _) => SetTable(null);
+        ConnectionBox.TextChanged += (_, _) => SetTable(null);
 
         // An existing source is loaded once the dialog has something to show.
         if (current != null)
@@ -114,6 +119,7 @@ public partial class DataSourceWindow : Window
     private void FileChanged()
     {
         var path = FileBox.Text.Trim();
+        SetTable(null);
         var excel = DataTable.IsExcel(path);
         SheetLabel.Visibility = SheetBox.Visibility = excel ? Visibility.Visible : Visibility.Collapsed;
         // Cleared before the early return, so a CSV path or a missing file never shows the
@@ -144,6 +150,7 @@ public partial class DataSourceWindow : Window
     private void Query_Changed(object sender, TextChangedEventArgs e)
     {
         if (ParameterPanel == null) return; // fires while the dialog is still being built
+        SetTable(null);
         // Remember what was typed before rebuilding: a parameter edited then deleted then
         // re-added (or kept by the re-query) should come back with its value.
         foreach (var (name, box) in _parameterBoxes) _parameterValues[name] = box.Text;

@@ -103,7 +103,11 @@ public partial class FieldSettingsWindow : Window {
         // This uses the saved settings, not the unsaved textboxes, so the log entry shows the
         // stored prefix, suffix and digits.
         var serial = _field.Serial ?? new SerialSettings();
-        var ask = new System.Windows.Controls.TextBox { Text = Session.Serials.Next(_doc, _field).ToString(CultureInfo.InvariantCulture), Width = 120, Margin = new Thickness(0, 6, 0, 10) };
+        // A counter file that can't be read can't be changed either, so the message shows at once.
+        long next;
+        try { next = Session.Serials.Next(_doc, _field); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { MessageBox.Show(this, ex.Message, "Can't change the serial number", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+        var ask = new System.Windows.Controls.TextBox { Text = next.ToString(CultureInfo.InvariantCulture), Width = 120, Margin = new Thickness(0, 6, 0, 10) };
         var ok = new System.Windows.Controls.Button { Content = "Set", Width = 80, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
         var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "The next label prints this number (digits only; prefix, suffix and leading zeros are added):", TextWrapping = TextWrapping.Wrap, MaxWidth = 300 });

@@ -365,7 +365,12 @@ public partial class MainWindow : Window
         }
         menu.Items.Add(Item("Cut", "Ctrl+X", Cut, () => _surface.Selection.Count > 0));
         menu.Items.Add(Item("Copy", "Ctrl+C", Copy, () => _surface.Selection.Count > 0));
-        menu.Items.Add(Item("Paste", "Ctrl+V", Paste, () => _doc is not null && System.Windows.Clipboard.ContainsText()));
+        // Every clipboard call can fail while another program holds it; Paste is then left off.
+        menu.Items.Add(Item("Paste", "Ctrl+V", Paste, () =>
+        {
+            try { return _doc is not null && System.Windows.Clipboard.ContainsText(); }
+            catch (System.Runtime.InteropServices.ExternalException) { return false; }
+        }));
         menu.Items.Add(Item("Duplicate", "Ctrl+D", Duplicate, () => _surface.Selection.Count > 0));
         menu.Items.Add(Item("Delete", "Del", () => _surface.DeleteSelection(), () => _surface.Selection.Count > 0));
         menu.Items.Add(new Separator());

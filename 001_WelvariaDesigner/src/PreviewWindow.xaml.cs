@@ -184,8 +184,8 @@ public partial class PreviewWindow : Window
         }
 
         // The part of the page the printer can't reach — the width of one label, not of the whole
-        // roll — if the page is bigger.
-        if (_maxWidthMm is { } max && paperSetup.WidthMm > max)
+        // roll — if the page is bigger by more than the half millimetre that still counts as fitting.
+        if (_maxWidthMm is { } max && paperSetup.WidthMm > max + 0.5m)
         {
             // The band runs from the printable edge to the page's right edge. A 110 mm page on a
             // 104 mm printer gets a 6 mm band starting at x = 104.

@@ -88,7 +88,7 @@ namespace Welvaria.Designer
             // A new user starts as a non-admin who may only print.
             if (Try(() => Session.Users.Add(dialog.UserName, dialog.Password, false, UserRights.Print)))
             {
-                Reload(dialog.UserName);
+                Reload(dialog.UserName.Trim());
                 Show($"Added {dialog.UserName.Trim()}. They may print; tick what else they may do, then Save changes.", error: false);
             }
         }

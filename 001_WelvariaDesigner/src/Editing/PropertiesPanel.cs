@@ -172,7 +172,11 @@ public sealed class PropertiesPanel : ScrollViewer
                 0, 100);
             ChoiceField("Each column", Enum.GetValues<AcrossFill>(), () => setup.Across.Fill, v => setup.Across = setup.Across with { Fill = v },
                 v => v == AcrossFill.Repeat ? "Same label" : "Next label");
-            Hint($"Design one label; it prints {setup.Across.Columns} across, so the print width is " +
+            // The hint is re-read like a value, so a new count, width, gap or fill shows in it
+            // without rebuilding the rows.
+            Hint("");
+            var acrossHint = (TextBlock)_root.Children[^1];
+            AddRefresher(() => acrossHint.Text = $"Design one label; it prints {setup.Across.Columns} across, so the print width is " +
                  $"{Length.FormatWithUnit(setup.Across.RowWidthMm(setup.WidthMm), DesignerSettings.Unit)} (labels and gaps; the printer centres it). " +
                  (setup.Across.Fill == AcrossFill.Repeat
                      ? "Same label: every label in a row is the same, and copies count rows."

@@ -250,7 +250,10 @@ public static class DriverPrinting
         // Runs once, either when writing completes or when setup fails before writing starts.
         void Release()
         {
+            // A queue on another server (\\srv\Labels) comes with its own PrintServer, released too.
+            var remote = queue?.HostingPrintServer;
             queue?.Dispose();
+            if (remote != server) remote?.Dispose();
             server?.Dispose();
         }
 
