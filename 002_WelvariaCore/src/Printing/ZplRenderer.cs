@@ -296,7 +296,7 @@ public static class ZplRenderer
             int rows = symbol.RowCount, cols = symbol.Columns, turns = quarterTurns;
             // On a quarter turn the drawn grid has cols rows and rows columns.
             var (outRows, outCols) = turns % 2 == 1 ? (cols, rows) : (rows, cols);
-            int originalWidth = outCols * module;
+            int drawnWidth = outCols * module;
             int baseX = Dots(barcode.X);
             int x, y = Dots(barcode.Y);
             x = baseX;
@@ -304,7 +304,7 @@ public static class ZplRenderer
             // top-left corner.
             if (turns % 2 == 1)
             {
-                x = Dots(barcode.X + barcode.WidthMm / 2) - originalWidth / 2;
+                x = Dots(barcode.X + barcode.WidthMm / 2) - drawnWidth / 2;
                 y = Dots(barcode.Y + barcode.HeightMm / 2) - outRows * module / 2;
             }
             for (int r = 0; r < outRows; r++)
