@@ -73,14 +73,14 @@ public static partial class DplImporter
             // Textual "<STX>" becomes the real control character, and every line ending becomes
             // '\n' so the split sees each line.
             var lines = dpl.Replace("<STX>", Stx.ToString(), StringComparison.OrdinalIgnoreCase).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-            var liveFormatEnd = Array.FindIndex(lines, l => l.TrimStart().StartsWith(Stx + "L", StringComparison.Ordinal));
-            if (liveFormatEnd < 0)
+            var formatStart = Array.FindIndex(lines, l => l.TrimStart().StartsWith(Stx + "L", StringComparison.Ordinal));
+            if (formatStart < 0)
             {
                 throw new FormatException("This is not DPL: no <STX>L (start of label format) was found.");
             }
 
             // Lines before the first <STX>L are configuration settings, not imaging commands.
-            foreach (var line in lines[..liveFormatEnd])
+            foreach (var line in lines[..formatStart])
             {
                 Setting(line.Trim());
             }
@@ -93,7 +93,7 @@ public static partial class DplImporter
 
             // Starts after the <STX>L line itself. The loop stops at the first E line, which is
             // why later formats are not read.
-            foreach (var raw in lines[(liveFormatEnd + 1)..])
+            foreach (var raw in lines[(formatStart + 1)..])
             {
                 var line = raw.TrimEnd();
                 if (line.Length == 0)
@@ -127,7 +127,7 @@ public static partial class DplImporter
         // Lengths are hundredths of an inch or tenths of a mm, selected by 'n' (English) or 'm' (metric).
         private void Setting(string line)
         {
-            var s = line.TrimStart('\x02', '\x01'); // settings start with STX or SOH
+            var s = line.TrimStart(Stx, '\x01'); // settings start with STX or SOH
             // TrimStart removes every leading STX and SOH. The line[0] test keeps lines that never
             // started with one out of the switch.
             if (s.Length == 0 || line[0] != Stx && line[0] != '\x01')
@@ -145,12 +145,12 @@ public static partial class DplImporter
                     return;
                 // A number that does not parse falls through to the default and is noted as a
                 // printer setting.
-                case 'M' or 'c' when Number(s[1..]) is { } cm:
-                    _lengthMm = Units(cm);
+                case 'M' or 'c' when Number(s[1..]) is { } length:
+                    _lengthMm = Units(length);
                     return;
                 case 'K' when s.StartsWith("KcLW", StringComparison.Ordinal)
-                    && Number(s[4..]) is { } wc:
-                    _widthMm = Units(wc);
+                    && Number(s[4..]) is { } width:
+                    _widthMm = Units(width);
                     return;
                 case 'L':  // STX L starts the label format
                     return;
@@ -177,10 +177,8 @@ public static partial class DplImporter
                 case 'D' when line.Length >= 3:  // D w h — dot width and height multipliers
                 {
                     // The digit characters become multipliers, and any value below 1 becomes 1.
-                    var w = Math.Max(1, line[1] - '0');
-                    var h = Math.Max(1, line[2] - '0');
-                    _dotWidth = w;
-                    _dotHeight = h;
+                    _dotWidth = Math.Max(1, line[1] - '0');
+                    _dotHeight = Math.Max(1, line[2] - '0');
                     return;
                 }
                 // Offsets are converted with the units in force when read; a later 'm' or 'n' does
@@ -228,45 +226,45 @@ public static partial class DplImporter
             }
 
             // 'W' ids are three characters, such as "W1D", so every later field moves two places
-            // right. p + 14 covers the id, c, d, three size digits, row and column.
-            var p = line[1] == 'W' ? 3 : 1; // font id and barcode type are the same kind of field
-            if (line.Length < p + 14)
+            // right. idLength + 14 covers the id, c, d, three size digits, row and column.
+            var idLength = line[1] == 'W' ? 3 : 1; // font id and barcode type are the same kind of field
+            if (line.Length < idLength + 14)
             {
                 _b.Skip("malformed record '" + Short(line) + "'");
                 return;
             }
 
-            var font = line.Substring(1, p);
-            var c = line[p + 1];
-            var d = line[p + 2];
-            var eee = line.Substring(p + 3, 3);
-            var row = Number(line.Substring(p + 6, 4));
-            var column = Number(line.Substring(p + 10, 4));
+            var id = line.Substring(1, idLength);
+            var c = line[idLength + 1];
+            var d = line[idLength + 2];
+            var eee = line.Substring(idLength + 3, 3);
+            var row = Number(line.Substring(idLength + 6, 4));
+            var column = Number(line.Substring(idLength + 10, 4));
             if (row == null || column == null)
             {
                 _b.Skip("malformed record '" + Short(line) + "'");
                 return;
             }
 
-            var data = line[(p + 14)..];
+            var data = line[(idLength + 14)..];
             // Offsets are added after conversion to millimetres, and the row is measured downward
             // from the top.
             var x = Units(column.Value) + _columnOffsetMm;
             var y = Units(row.Value) + _rowOffsetMm;   // measured from the top
 
-            if (font[0] is >= '0' and <= '9')
+            if (id[0] is >= '0' and <= '9')
             {
-                Text(font[0], c, d, eee, data, x, y, degrees);
+                Text(id[0], c, d, eee, data, x, y, degrees);
                 return;
             }
 
-            if (font[0] == 'W')
+            if (id[0] == 'W')
             {
-                TwoDimensionalOrExtended(font, c, d, data, x, y, degrees);
+                TwoDimensionalOrExtended(id, c, d, data, x, y, degrees);
                 return;
             }
 
-            Barcode(font[0], c, d, eee, data, x, y, degrees);
+            Barcode(id[0], c, d, eee, data, x, y, degrees);
         }
 
         private void Text(char font, char c, char d, string eee, string data, decimal x, decimal y, decimal degrees)
@@ -595,9 +593,9 @@ public static partial class DplImporter
             {
                 case 'L' or 'l': // l[4-digit-length][4-digit-height]; L[3][3]
                     {
-                        var length = spec[0] == 'L' ? 3 : 4;
-                        var len = Units(Field(1, length) ?? 0);
-                        var height = Units(Field(1 + length, length) ?? 0);
+                        var digits = spec[0] == 'L' ? 3 : 4;
+                        var len = Units(Field(1, digits) ?? 0);
+                        var height = Units(Field(1 + digits, digits) ?? 0);
                         // A strip no taller than its length and at most 1 mm becomes a horizontal
                         // line whose stroke is its height. A narrow tall strip becomes a vertical
                         // line, and anything else becomes a filled rectangle.
@@ -646,8 +644,8 @@ public static partial class DplImporter
         /// <summary>
         /// Negates the downward row so it matches the builder's Y.
         /// </summary>
-        private static void PlaceAboutLowerLeft(LabelObject obj, decimal x, decimal up, decimal degrees) =>
-            ImportBuilder.PlaceAboutLowerLeft(obj, x, -up, degrees);
+        private static void PlaceAboutLowerLeft(LabelObject obj, decimal x, decimal y, decimal degrees) =>
+            ImportBuilder.PlaceAboutLowerLeft(obj, x, -y, degrees);
 
         private decimal Units(decimal value)
         {

@@ -146,7 +146,7 @@ public static class EplImporter
                 "E30" => Symbology.Ean13, "E80" => Symbology.Ean8,
                 "UA0" => Symbology.UpcA, "UE0" => Symbology.UpcE,
                 "3" or "3C" => Symbology.Code39,
-                _ => (Symbology?)null,
+                _ => null,
             };
             if (symbology is null) { _b.Skip($"barcode type {type} (not supported yet)"); return; }
 
@@ -228,7 +228,7 @@ public static class EplImporter
             var p = head.Split(',');
             // The x, y and type fields are required.
             if (p.Length < 3) { _b.Skip($"malformed 2D barcode 'b{Short(args)}'"); return; }
-            // Fields after the type come first, then anything attached to the type letter. Th
+            // Fields after the type come first, then anything attached to the type letter. Option
             // takes the first match, so a separate field wins over the attached text.
             var options = p.Skip(3).Concat(p[2].Length > 1 ? new[] { p[2][1..] } : Array.Empty<string>())
                .Select(o => o.Trim()).Where(o => o.Length > 0).ToList();
@@ -240,17 +240,17 @@ public static class EplImporter
                 case 'Q':
                     obj.Symbology = Symbology.QrCode;
                     // The s option sets the cell size in dots, 3 by default and at least 1.
-                    obj.ModuleWidthMm = _b.Mm(int.TryParse(Th('s'), out var cell) ? Math.Max(1, cell) : 3);
+                    obj.ModuleWidthMm = _b.Mm(int.TryParse(Option('s'), out var cell) ? Math.Max(1, cell) : 3);
                     // Any error-correction letter other than L, Q or H gives M.
-                    obj.QrErrorCorrection = Th('e') switch { "L" => QrErrorCorrection.L, "Q" => QrErrorCorrection.Q, "H" => QrErrorCorrection.H, _ => QrErrorCorrection.M };
+                    obj.QrErrorCorrection = Option('e') switch { "L" => QrErrorCorrection.L, "Q" => QrErrorCorrection.Q, "H" => QrErrorCorrection.H, _ => QrErrorCorrection.M };
                     // When option i is M, the first character of the data is dropped.
-                    if (Th('i') == "M" && text.Length > 0) text = text[1..];
+                    if (Option('i') == "M" && text.Length > 0) text = text[1..];
                     break;
                 case 'D':
                     // EPL's Data Matrix options (country, auto detection, …) are not mapped.
                     obj.Symbology = text.StartsWith('ñ') ? Symbology.Gs1DataMatrix : Symbology.DataMatrix;
                     // The h option sets the cell size, 5 dots by default.
-                    obj.ModuleWidthMm = _b.Mm(int.TryParse(Th('h'), out var cellD) ? Math.Max(1, cellD) : 5);
+                    obj.ModuleWidthMm = _b.Mm(int.TryParse(Option('h'), out var cellD) ? Math.Max(1, cellD) : 5);
                     if (obj.Symbology == Symbology.Gs1DataMatrix) text = Gs1.FromRaw(text);
                     break;
                 default:
@@ -263,7 +263,7 @@ public static class EplImporter
 
             // Empty options are filtered out above, so x[0] always exists. The prefix match is
             // case-sensitive.
-            string? Th(char prefix) => options.FirstOrDefault(x => x[0] == prefix) is { } o ? o[1..] : null;
+            string? Option(char prefix) => options.FirstOrDefault(x => x[0] == prefix) is { } o ? o[1..] : null;
         }
 
         private void Line(string line, bool exclusive)
@@ -272,18 +272,18 @@ public static class EplImporter
             var p = line[2..].Split(',');
             var (x, y) = (Int(p, 0) ?? 0, Int(p, 1) ?? 0);
             (x, y) = (x + _refX, y + _refY);
-            int thickness = Math.Max(1, Int(p, 2) ?? 1), second = Math.Max(1, Int(p, 3) ?? 1);
+            int width = Math.Max(1, Int(p, 2) ?? 1), height = Math.Max(1, Int(p, 3) ?? 1);
             // The first two numbers are width and height in dots: if one of them is at most 8 dots
             // and not larger than the other, it becomes a line with that stroke; otherwise the
             // result is a filled rectangle. For example, 200,3 is a horizontal line, 3,200 is a
             // vertical one, and 50,40 is a filled block. When the two are equal and at most 8, the
             // result is horizontal.
-            if (second <= thickness && second <= 8)
-                _b.AddUnrotated(new LineObject { X = _b.Mm(x), Y = _b.Mm(y), WidthMm = _b.Mm(thickness), HeightMm = 0, StrokeMm = _b.Mm(second) });
-            else if (thickness < second && thickness <= 8)
-                _b.AddUnrotated(new LineObject { X = _b.Mm(x), Y = _b.Mm(y), WidthMm = 0, HeightMm = _b.Mm(second), StrokeMm = _b.Mm(thickness) });
+            if (height <= width && height <= 8)
+                _b.AddUnrotated(new LineObject { X = _b.Mm(x), Y = _b.Mm(y), WidthMm = _b.Mm(width), HeightMm = 0, StrokeMm = _b.Mm(height) });
+            else if (width < height && width <= 8)
+                _b.AddUnrotated(new LineObject { X = _b.Mm(x), Y = _b.Mm(y), WidthMm = 0, HeightMm = _b.Mm(height), StrokeMm = _b.Mm(width) });
             else
-                _b.AddUnrotated(new ShapeObject { X = _b.Mm(x), Y = _b.Mm(y), WidthMm = _b.Mm(thickness), HeightMm = _b.Mm(second), Filled = true, StrokeMm = _b.Mm(1) });
+                _b.AddUnrotated(new ShapeObject { X = _b.Mm(x), Y = _b.Mm(y), WidthMm = _b.Mm(width), HeightMm = _b.Mm(height), Filled = true, StrokeMm = _b.Mm(1) });
         }
 
         private void Diagonal(string line)

@@ -285,8 +285,8 @@ public static class EzplImporter
             }
 
             int x = Int(p, 0) ?? 0, y = Int(p, 1) ?? 0;
-            int width = Math.Max(1, Int(p, 2) ?? 1);
-            int height = Math.Max(1, Int(p, 3) ?? 1);
+            int widthMultiplier = Math.Max(1, Int(p, 2) ?? 1);
+            int heightMultiplier = Math.Max(1, Int(p, 3) ?? 1);
             var (rotation, inverse) = RotationInverse(p[5]);
             if (inverse)
             {
@@ -302,13 +302,13 @@ public static class EzplImporter
 
             // Points are converted to dots and scaled by the height multiplier. For example, font
             // C (10 pt) at 203 dpi with multiplier 2 gives 10 × 203 / 72 × 2 ≈ 56.4 dots.
-            decimal heightDots = points * dpi / 72m * height;
+            decimal heightDots = points * dpi / 72m * heightMultiplier;
             // A character cell is taken as 0.6 of the em. For font C at 203 dpi with width 1 that
             // is about 16.9 dots.
-            decimal charWidthDots = points * dpi / 72m * 0.6m * width;
+            decimal charWidthDots = points * dpi / 72m * 0.6m * widthMultiplier;
 
             Text(p[6], x, y, rotation, heightDots, charWidthDots, new FontSpec(
-                FontSource.PrinterResident, "0", Math.Round(points * height, 1), false, false));
+                FontSource.PrinterResident, "0", Math.Round(points * heightMultiplier, 1), false, false));
         }
 
         private void TrueTypeText(string line)
@@ -483,13 +483,13 @@ public static class EzplImporter
         {
             // For example, 17 digits with or without "00" in front get the GS1 check digit
             // appended. 18 digits are passed through as they are.
-            string ai = raw.StartsWith("00", StringComparison.Ordinal) ? raw[2..] : raw;
-            if (ai.Length == 17)
+            string sscc = raw.StartsWith("00", StringComparison.Ordinal) ? raw[2..] : raw;
+            if (sscc.Length == 17)
             {
-                ai += Gs1.CheckDigit(ai).ToString(CultureInfo.InvariantCulture);
+                sscc += Gs1.CheckDigit(sscc).ToString(CultureInfo.InvariantCulture);
             }
 
-            return Gs1.FromRaw("00" + ai);
+            return Gs1.FromRaw("00" + sscc);
         }
 
         private string CheckDigitNotAdded(string raw, string what)
@@ -642,15 +642,15 @@ public static class EzplImporter
             string[] p = line[1..].Split(',');
             int x = Int(p, 0) ?? 0, y = Int(p, 1) ?? 0, x2 = Int(p, 2) ?? 0, y2 = Int(p, 3) ?? 0;
             // Border widths are at least 1. The larger one is used for every side.
-            int lines = Math.Max(1, Int(p, 4) ?? 1), band = Math.Max(1, Int(p, 5) ?? 1);
-            if (lines != band)
+            int sideBorder = Math.Max(1, Int(p, 4) ?? 1), topBottomBorder = Math.Max(1, Int(p, 5) ?? 1);
+            if (sideBorder != topBottomBorder)
             {
                 _b.Skip("rectangles with different side and top/bottom borders (one border width used)");
             }
 
             int left = Math.Min(x, x2) + _leftMargin, top = Math.Min(y, y2);
             int width = Math.Abs(x2 - x), height = Math.Abs(y2 - y);
-            int border = Math.Max(lines, band);
+            int border = Math.Max(sideBorder, topBottomBorder);
             _b.AddUnrotated(new ShapeObject
             {
                 X = _b.Mm(left), Y = _b.Mm(top), WidthMm = _b.Mm(width), HeightMm = _b.Mm(height),

@@ -54,10 +54,10 @@ internal sealed class ImportBuilder
         var anchor = new PointMm((double)pivotX, (double)pivotY);
         // The centre of the upright object: half a width right of the anchor, and half a height
         // below it (top-left) or above it (lower-left).
-        var pivot = new PointMm(anchor.X + w / 2, fromTop ? anchor.Y + h / 2 : anchor.Y - h / 2);
+        var uprightCentre = new PointMm(anchor.X + w / 2, fromTop ? anchor.Y + h / 2 : anchor.Y - h / 2);
         // Rotating that centre about the anchor gives the centre after the turn; the bounds stay
         // unrotated around it.
-        var centre = LabelEditing.Rotate(pivot, anchor, (double)degrees);
+        var centre = LabelEditing.Rotate(uprightCentre, anchor, (double)degrees);
         obj.X = Math.Round((decimal)(centre.X - w / 2), 3);
         obj.Y = Math.Round((decimal)(centre.Y - h / 2), 3);
         // Decimal % keeps the dividend's sign, so this folds any angle into [0, 360), e.g. -90 →

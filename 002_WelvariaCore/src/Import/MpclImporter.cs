@@ -260,7 +260,7 @@ public static class MpclImporter
             // Truncation in mm converted to dots: 10 mm at 203 dpi is 79.9 dots. Linear symbols
             // get their height from the builder in dots. Matrix symbols use the truncation as
             // their height.
-            var heightDots = truncation * (decimal)_dpi / 25.4m;
+            var heightDots = truncation * _dpi / 25.4m;
             symbol.HeightMm = BarcodeEncoder.IsLinear(symbol.Symbology) ? _b.LinearBarcodeHeight(symbol, (int)heightDots) : truncation;
             var row = Dec(f, 4) ?? 10m;
             var column = Dec(f, 5) ?? 10m;

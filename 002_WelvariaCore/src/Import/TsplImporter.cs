@@ -40,7 +40,7 @@ public static partial class TsplImporter
     /// </summary>
     private sealed class Session
     {
-        private int tu;
+        private int _dpi;
         private readonly ImportBuilder _b;
         private int _refX;
         private int _refY;
@@ -49,8 +49,8 @@ public static partial class TsplImporter
 
         public Session(int dpi, string name)
         {
-            tu = dpi;
-            _b = new ImportBuilder(tu, name);
+            _dpi = dpi;
+            _b = new ImportBuilder(_dpi, name);
         }
 
         public ImportResult Run(string tspl)
@@ -106,10 +106,8 @@ public static partial class TsplImporter
                 case "REFERENCE":
                     // REFERENCE sets the origin added to later coordinates, and missing values set
                     // it to 0.
-                    int referenceX = Int(a, 0) ?? 0;
-                    int referenceY = Int(a, 1) ?? 0;
-                    _refX = referenceX;
-                    _refY = referenceY;
+                    _refX = Int(a, 0) ?? 0;
+                    _refY = Int(a, 1) ?? 0;
                     return;
                 case "TEXT":
                     Text(a, block: false);
@@ -205,24 +203,24 @@ public static partial class TsplImporter
 
             var font = Unquote(a[2 + shift]);
             decimal degrees = Dec(a, 3 + shift) ?? 0;
-            decimal xml = Dec(a, 4 + shift) ?? 1;
-            decimal yml = Dec(a, 5 + shift) ?? 1;
+            decimal xMultiplier = Dec(a, 4 + shift) ?? 1;
+            decimal yMultiplier = Dec(a, 5 + shift) ?? 1;
             // Arguments between the multipliers and the content are optional. TEXT may carry an
             // alignment there. BLOCK carries spacing first, so with two or more the second is the
             // alignment, and with only one that one is used.
             var rest = a.Skip(6 + shift).Take(a.Count - 7 - shift).ToList();
-            var plainArg = block ? (rest.Count >= 2 ? rest[1] : rest.ElementAtOrDefault(0)) : rest.ElementAtOrDefault(0);
+            var alignmentArg = block ? (rest.Count >= 2 ? rest[1] : rest.ElementAtOrDefault(0)) : rest.ElementAtOrDefault(0);
             var (value, prompt) = Content(a[^1]);
 
             decimal heightDots, charWidthDots;
             FontSpec fontSpec;
             if (FontCell(font) is { } cell)
             {
-                heightDots = cell.Height * yml;
-                charWidthDots = cell.Width * xml;
+                heightDots = cell.Height * yMultiplier;
+                charWidthDots = cell.Width * xMultiplier;
                 // Built-in fonts scale their dot cell by the multipliers, and the point size is
                 // dots × 72 / dpi. Font "3" with y multiplier 2 at 203 dpi is 48 dots, or 17.0 pt.
-                fontSpec = new FontSpec(FontSource.PrinterResident, "0", System.Math.Round(heightDots * 72 / tu, 1));
+                fontSpec = new FontSpec(FontSource.PrinterResident, "0", System.Math.Round(heightDots * 72 / _dpi, 1));
             }
             else
             {
@@ -234,10 +232,10 @@ public static partial class TsplImporter
                 // For other fonts the multipliers are point sizes, so 12 at 203 dpi is about 33.8
                 // dots high. Width is estimated at 0.6 em per character from the larger
                 // multiplier, except for ROMAN.TTF, where only the y value counts.
-                decimal larger = font == "ROMAN.TTF" ? yml : System.Math.Max(xml, yml);
-                heightDots = yml * tu / 72;
-                charWidthDots = larger * tu / 72 * 0.6m;
-                fontSpec = new FontSpec(FontSource.Graphic, "Arial Narrow", yml, true);
+                decimal larger = font == "ROMAN.TTF" ? yMultiplier : System.Math.Max(xMultiplier, yMultiplier);
+                heightDots = yMultiplier * _dpi / 72;
+                charWidthDots = larger * _dpi / 72 * 0.6m;
+                fontSpec = new FontSpec(FontSource.Graphic, "Arial Narrow", yMultiplier, true);
             }
 
             // TEXT width is the character count times the character width, rounded up to whole
@@ -252,7 +250,7 @@ public static partial class TsplImporter
                     ? _b.Mm(Int(a, 2) ?? 100)
                     : _b.Mm(System.Math.Ceiling(System.Math.Max(1, value.Length) * charWidthDots)),
                 HeightMm = block ? _b.Mm(Int(a, 3) ?? 24) : _b.Mm(System.Math.Ceiling(heightDots)),
-                Alignment = (plainArg?.Trim()) switch { "2" => TextAlignment.Center, "3" => TextAlignment.Right, _ => TextAlignment.Left },
+                Alignment = (alignmentArg?.Trim()) switch { "2" => TextAlignment.Center, "3" => TextAlignment.Right, _ => TextAlignment.Left },
             };
             if (prompt != null)
             {
@@ -269,9 +267,9 @@ public static partial class TsplImporter
                 // The anchor offset turns with the text so the alignment point stays at x,y. For
                 // right-aligned text 20 mm wide at 90°, left stays at x and top moves up by 20 mm.
                 double rad = (double)degrees * System.Math.PI / 180;
-                decimal tw = obj.WidthMm * anchor;
-                decimal left = _b.Mm(x) - tw * (decimal)System.Math.Cos(rad);
-                decimal top = _b.Mm(y) - tw * (decimal)System.Math.Sin(rad);
+                decimal offset = obj.WidthMm * anchor;
+                decimal left = _b.Mm(x) - offset * (decimal)System.Math.Cos(rad);
+                decimal top = _b.Mm(y) - offset * (decimal)System.Math.Sin(rad);
                 ImportBuilder.PlaceAboutTopLeft(obj, left, top, degrees);
             });
         }
@@ -295,7 +293,7 @@ public static partial class TsplImporter
                 "EAN8" => Symbology.Ean8,
                 "UPCA" => Symbology.UpcA,
                 "UPCE" => Symbology.UpcE,
-                _ => (Symbology?)null,
+                _ => null,
             };
             if (symbology == null)
             {
@@ -485,8 +483,8 @@ public static partial class TsplImporter
                 // deferred step. An area of 100 dots over 24 columns gives 4 dots, rounded down
                 // and at least 1. 20 columns is assumed when no symbol is found, and an x option
                 // overrides the whole calculation.
-                int sizeIndex = BarcodeGeometry.Symbol(_b.Doc, barcode)?.Columns ?? 20;
-                barcode.ModuleWidthMm = _b.Mm(moduleDots ?? System.Math.Max(1, areaDots / sizeIndex));
+                int columns = BarcodeGeometry.Symbol(_b.Doc, barcode)?.Columns ?? 20;
+                barcode.ModuleWidthMm = _b.Mm(moduleDots ?? System.Math.Max(1, areaDots / columns));
                 BarcodeGeometry.SyncWidth(_b.Doc, barcode);
                 ImportBuilder.PlaceAboutTopLeft(obj, _b.Mm(x), _b.Mm(y), degrees);
             });
@@ -644,7 +642,7 @@ public static partial class TsplImporter
             {
                 "mm" => number,
                 "dot" => _b.Mm(number),
-                _ => System.Math.Round((decimal)number * 25.4m, 3),
+                _ => System.Math.Round(number * 25.4m, 3),
             };
         }
 

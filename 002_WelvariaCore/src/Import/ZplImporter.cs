@@ -382,10 +382,10 @@ public static class ZplImporter
             int t = Int(field.Params, 2) ?? 1, w = Int(field.Params, 0) ?? t, h = Int(field.Params, 1) ?? t;
             // '/' or 'R' draws from bottom-left to top-right: the line starts at y + h and has a
             // negative height.
-            bool backSlash = Char(field.Params, 4) is '/' or 'R';
+            bool rightLeaning = Char(field.Params, 4) is '/' or 'R';
             AddUnrotated(new LineObject
             {
-                X = Mm(x), Y = Mm(backSlash ? y + h : y), WidthMm = Mm(w), HeightMm = backSlash ? -Mm(h) : Mm(h),
+                X = Mm(x), Y = Mm(rightLeaning ? y + h : y), WidthMm = Mm(w), HeightMm = rightLeaning ? -Mm(h) : Mm(h),
                 StrokeMm = Mm(t),
             });
         }
@@ -405,11 +405,10 @@ public static class ZplImporter
 
         private ImportResult Finish()
         {
-            var doc = _b.Finish(
+            return _b.Finish(
                 _width is { } w ? Mm(w) : null,
                 _length is { } l ? Mm(l) : null, "^PW", "^LL",
                 _ => MergeGs1TextLines()); // Labelary's readable lines are the barcode's own text
-            return doc;
         }
 
         // Labelary prints the GS1-128 readable text one line per element; one human-readable line belongs with the bars.
@@ -512,17 +511,17 @@ public static class ZplImporter
             for (int i = 0; i < data.Length; i++)
             {
                 if (data[i] != escape || i + 1 >= data.Length) { sb.Append(data[i]); continue; }
-                var esc = data[i + 1];
+                var next = data[i + 1];
                 // An escape followed by 1 becomes the FNC1 marker.
-                if (esc == '1') { sb.Append(Fnc1); i++; continue; }
+                if (next == '1') { sb.Append(Fnc1); i++; continue; }
                 // An escape, then D and three decimal digits, give that character code. For
                 // example, "_d029" gives char 29.
-                if (esc is 'D' or 'd' && i + 4 < data.Length && int.TryParse(data.AsSpan(i + 2, 3), out int code))
+                if (next is 'D' or 'd' && i + 4 < data.Length && int.TryParse(data.AsSpan(i + 2, 3), out int code))
                 {
                     sb.Append((char)code);
                     i += 4;
                 }
-                else if (esc == escape) { sb.Append(escape); i++; } // doubled escape prints one
+                else if (next == escape) { sb.Append(escape); i++; } // doubled escape prints one
                 else sb.Append(data[i]); // anything else prints both
             }
             return sb.ToString();
