@@ -7,7 +7,7 @@ namespace Welvaria.Core.Printing;
 
 /// <summary>Renders a label document as DPL (Datamax / Honeywell) printer code.</summary>
 /// <remarks>
-/// Same contract as <see cref="ZplRenderer"/> and covering the same first-step set of
+/// Same contract as <see cref="ZplRenderer"/> and covering the same set of
 /// objects. Positions are given in 1/10 mm (metric mode, "m") with dot size D11.
 /// </remarks>
 public static class DplRenderer
@@ -249,13 +249,13 @@ public static class DplRenderer
             int charPoints = Math.Clamp((int)Math.Round(size), 4, 999);
             // Points to dots at 72 points per inch; 12 pt at 203 dpi gives 34 dots, also used as
             // the line height.
-            int cellWidth = (int)Math.Round(charPoints * Dpi / 72.0);
+            int cellDots = (int)Math.Round(charPoints * Dpi / 72.0);
             int boxWidth = Dots(text.WidthMm);
             // A 10 mm box at 203 dpi is 80 dots, so 12 pt text gets 2 lines; a box smaller than
             // one line still gets 1.
-            int rows = Math.Max(1, Dots(text.HeightMm) / Math.Max(1, cellWidth));
+            int rows = Math.Max(1, Dots(text.HeightMm) / Math.Max(1, cellDots));
 
-            var lines = TextLayout.Wrap(value, cellWidth, boxWidth);
+            var lines = TextLayout.Wrap(value, cellDots, boxWidth);
             if (lines.Count > rows)
             {
                 Warn($"Text '{Label(text)}' needs {lines.Count} lines but its box holds {rows}; the rest is not printed.");
@@ -267,7 +267,7 @@ public static class DplRenderer
 
             for (int i = 0; i < lines.Count; i++)
             {
-                int lineDots = (int)Math.Ceiling(TextLayout.Width(lines[i], cellWidth));
+                int lineDots = (int)Math.Ceiling(TextLayout.Width(lines[i], cellDots));
                 // A line wider than the box gives a negative offset, which is clipped to 0 below,
                 // so it starts at the left edge.
                 int lineOffset = text.Alignment switch
@@ -279,13 +279,12 @@ public static class DplRenderer
 
                 // Lines are aligned inside the box at its unrotated position, then the
                 // whole box is rotated about its center like every other object.
-                var (left, top, width, height) = RotatedPiece(text, turns, Math.Max(0, lineOffset), i * cellWidth, lineDots, cellWidth);
+                var (left, top, width, height) = RotatedPiece(text, turns, Math.Max(0, lineOffset), i * cellDots, lineDots, cellDots);
                 var (y, x) = Position(turns, left, top, width, height);
-                string s = style;
 
                 // Rotation, scalable font 9, the style, the position, then the point
                 // size for width and height and the text.
-                Code.Append(Inv($"{turns + 1}911{s}{y}{x}{charPoints:0000}{charPoints:0000}{Clean(lines[i])}{Cr}"));
+                Code.Append(Inv($"{turns + 1}911{style}{y}{x}{charPoints:0000}{charPoints:0000}{Clean(lines[i])}{Cr}"));
             }
         }
 
@@ -352,9 +351,9 @@ public static class DplRenderer
             int barHeightUnits = Math.Clamp(Units(barHeight), 1, 999);
 
             // The box uses the full height, text band included.
-            var (left, top, width, height2) = Box(barcode, turns, symbol.ModuleCount * module, height);
-            var (y, x) = Position(turns, left, top, width, height2);
-            int type = turns + 1;
+            var (left, top, width, boxHeight) = Box(barcode, turns, symbol.ModuleCount * module, height);
+            var (y, x) = Position(turns, left, top, width, boxHeight);
+            int rotation = turns + 1;
 
             char mul = Multiplier(module);
 
@@ -369,37 +368,37 @@ public static class DplRenderer
             {
                 case Symbology.Code128:
                 {
-                    Code.Append(Inv($"{type}{Id('E')}{mul}{mul}{barHeightUnits:000}{y}{x}{ManualCode128(Code128.Encode(value))}{Cr}"));
+                    Code.Append(Inv($"{rotation}{Id('E')}{mul}{mul}{barHeightUnits:000}{y}{x}{ManualCode128(Code128.Encode(value))}{Cr}"));
                     break;
                 }
                 case Symbology.UpcA:
-                    Code.Append(Inv($"{type}{Id('B')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[..11]}{Cr}"));
+                    Code.Append(Inv($"{rotation}{Id('B')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[..11]}{Cr}"));
                     break;
                 // This guarded case must stay ahead of the plain UpcE case, which would otherwise
                 // catch every UPC-E value.
                 case Symbology.UpcE when symbol.Data[0] == '0':
                     // DPL's UPC-E takes number system 0.
-                    Code.Append(Inv($"{type}{Id('C')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[1..7]}{Cr}"));
+                    Code.Append(Inv($"{rotation}{Id('C')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[1..7]}{Cr}"));
                     break;
                 case Symbology.UpcE:
                     Warn($"Barcode '{Label(barcode)}' skipped: DPL's UPC-E takes number system 0 only.");
                     break;
                 case Symbology.Ean13:
-                    Code.Append(Inv($"{type}{Id('F')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[..12]}{Cr}"));
+                    Code.Append(Inv($"{rotation}{Id('F')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[..12]}{Cr}"));
                     break;
                 case Symbology.Ean8:
-                    Code.Append(Inv($"{type}{Id('G')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[..7]}{Cr}"));
+                    Code.Append(Inv($"{rotation}{Id('G')}{mul}{mul}{barHeightUnits:000}{y}{x}{symbol.Data[..7]}{Cr}"));
                     break;
                 case Symbology.Code39:
                     // Code 39 is sent with the wide bar three times the narrow one.
-                    Code.Append(Inv($"{type}{Id('A')}{Multiplier(module * 3)}{mul}{barHeightUnits:000}{y}{x}{symbol.Data}{Cr}"));
+                    Code.Append(Inv($"{rotation}{Id('A')}{Multiplier(module * 3)}{mul}{barHeightUnits:000}{y}{x}{symbol.Data}{Cr}"));
                     break;
                 case Symbology.Gs1_128:
                 {
                     var code128 = Code128.Encode(Gs1.ToCode128Data(Gs1.Parse(value)));
                     // The small 'e' always turns the printer's own text off; when a text line is
                     // wanted, Caption writes it from the symbol's human-readable form.
-                    Code.Append(Inv($"{type}e{mul}{mul}{barHeightUnits:000}{y}{x}{ManualCode128(code128)}{Cr}"));
+                    Code.Append(Inv($"{rotation}e{mul}{mul}{barHeightUnits:000}{y}{x}{ManualCode128(code128)}{Cr}"));
 
                     // The human-readable line is printed as separate text below an
                     // unrotated code, in the space left under the bars.
@@ -502,8 +501,7 @@ public static class DplRenderer
                 return;
             }
 
-            int cellDots = symbol.Columns * module;
-            var (left, top, width, height) = Box(barcode, turns, cellDots, symbol.RowCount * module);
+            var (left, top, width, height) = Box(barcode, turns, symbol.Columns * module, symbol.RowCount * module);
             var (y, x) = Position(turns, left, top, width, height);
 
             char mul = Multiplier(module);
@@ -529,10 +527,10 @@ public static class DplRenderer
             // Point size from the band's height, at least 4.
             int points = Math.Max(4, (int)Math.Round((double)Math.Max(8, height) * 72 / Dpi));
             // Back from points to dots to measure the line; 6 pt at 203 dpi is 17 dots.
-            int cellWidth = (int)Math.Round(points * Dpi / 72.0);
-            int lineDots = (int)Math.Ceiling(TextLayout.Width(text, cellWidth));
+            int cellDots = (int)Math.Round(points * Dpi / 72.0);
+            int lineDots = (int)Math.Ceiling(TextLayout.Width(text, cellDots));
             // Centered in the band; text wider than the band starts at its left edge.
-            var (y, x) = Position(0, left + Math.Max(0, (width - lineDots) / 2), top, lineDots, cellWidth);
+            var (y, x) = Position(0, left + Math.Max(0, (width - lineDots) / 2), top, lineDots, cellDots);
 
             // Plain font, same point size for width and height.
             Code.Append(Inv($"1911S01{y}{x}{points:0000}{points:0000}{Clean(text)}{Cr}"));
@@ -551,11 +549,11 @@ public static class DplRenderer
         {
             int turns = QuarterTurns(shape);
             var (outerLeft, outerTop) = TopLeft(shape, turns);
-            int rotatedWidth = AtLeastOneDot(shape.WidthMm);
-            int rotatedHeight = AtLeastOneDot(shape.HeightMm);
+            int unrotatedWidth = AtLeastOneDot(shape.WidthMm);
+            int unrotatedHeight = AtLeastOneDot(shape.HeightMm);
             // At 90 or 270 degrees the box lies across, so width and height swap.
-            int outerWidth = turns % 2 == 0 ? rotatedWidth : rotatedHeight;
-            int outerHeight = turns % 2 == 0 ? rotatedHeight : rotatedWidth;
+            int outerWidth = turns % 2 == 0 ? unrotatedWidth : unrotatedHeight;
+            int outerHeight = turns % 2 == 0 ? unrotatedHeight : unrotatedWidth;
             int w = outerWidth;
             int h = outerHeight;
 

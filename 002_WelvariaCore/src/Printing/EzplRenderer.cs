@@ -246,7 +246,7 @@ public static class EzplRenderer
             var rotation = QuarterTurns(barcode);
             var (x, y) = TopLeft(barcode, rotation);
 
-            var humanHeight = barcode.ShowHumanReadable ? 3 : 0;
+            var textMode = barcode.ShowHumanReadable ? 3 : 0;
 
             // Wide bars are three modules.
             var wide = module * 3;
@@ -260,7 +260,7 @@ public static class EzplRenderer
                     BarsAsGraphics(barcode, linear, x, y, rotation, module, barHeight, height);
                     return;
                 }
-                Code.Append(Inv($"BQ2,{x},{y},{module},{wide},{barHeight},{rotation},{humanHeight},{ManualCode128(Code128.Encode(value))}\r\n"));
+                Code.Append(Inv($"BQ2,{x},{y},{module},{wide},{barHeight},{rotation},{textMode},{ManualCode128(Code128.Encode(value))}\r\n"));
             }
             else if (barcode.Symbology == Symbology.UpcE && linear.Data[0] != '0')
             {
@@ -309,7 +309,7 @@ public static class EzplRenderer
                     Symbology.UpcE => ("K", linear.Data[1..7]),
                     _ => throw new InvalidOperationException()
                 };
-                Code.Append(Inv($"B{t},{x},{y},{module},{wide},{barHeight},{rotation},{humanHeight},{content}\r\n"));
+                Code.Append(Inv($"B{t},{x},{y},{module},{wide},{barHeight},{rotation},{textMode},{content}\r\n"));
             }
         }
 
@@ -342,13 +342,13 @@ public static class EzplRenderer
         {
             var words = symbol.Codewords;
             // Any start code other than A or B is taken as subset C.
-            var subtype = words[0] switch
+            var subset = words[0] switch
             {
                 StartA => 'A',
                 StartB => 'B',
                 _ => 'C'
             };
-            var sb = new StringBuilder(subtype.ToString());
+            var sb = new StringBuilder(subset.ToString());
             // Index 0 is the start code and the last two codewords are the check symbol and stop,
             // so only the data codewords between them are written.
             for (var i = 1; i < words.Count - 2; i++)
@@ -359,21 +359,21 @@ public static class EzplRenderer
                         sb.Append("&G");
                         continue;
                     // A switch codeword is written only when it names a different subset. The
-                    // tracked subtype then decides how the following codewords are written.
-                    case CodeC when subtype != 'C':
+                    // tracked subset then decides how the following codewords are written.
+                    case CodeC when subset != 'C':
                         sb.Append("&D");
-                        subtype = 'C';
+                        subset = 'C';
                         continue;
-                    case CodeB when subtype != 'B':
+                    case CodeB when subset != 'B':
                         sb.Append("&E");
-                        subtype = 'B';
+                        subset = 'B';
                         continue;
-                    case CodeA when subtype != 'A':
+                    case CodeA when subset != 'A':
                         sb.Append("&F");
-                        subtype = 'A';
+                        subset = 'A';
                         continue;
                 }
-                if (subtype != 'C')
+                if (subset != 'C')
                 {
                     // In subsets A and B, codeword + 32 is the printable ASCII character, e.g. 33
                     // → 'A'. Control characters never reach here, because values containing them
@@ -529,11 +529,11 @@ public static class EzplRenderer
         public void Shape(ShapeObject shape)
         {
             var turns = QuarterTurns(shape);
-            var wide = turns % 2 == 0;
+            var evenTurns = turns % 2 == 0;
             var (x, y) = TopLeft(shape, turns);
             // On a quarter turn, width and height swap before drawing.
-            var w = wide ? AtLeastOneDot(shape.WidthMm) : AtLeastOneDot(shape.HeightMm);
-            var h = wide ? AtLeastOneDot(shape.HeightMm) : AtLeastOneDot(shape.WidthMm);
+            var w = evenTurns ? AtLeastOneDot(shape.WidthMm) : AtLeastOneDot(shape.HeightMm);
+            var h = evenTurns ? AtLeastOneDot(shape.HeightMm) : AtLeastOneDot(shape.WidthMm);
             // Geometry and rotation are worked out first, so a skipped ellipse can still add a
             // rotation warning.
             if (shape.Kind == ShapeKind.Ellipse)

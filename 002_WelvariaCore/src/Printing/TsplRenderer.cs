@@ -18,18 +18,18 @@ public static class TsplRenderer
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(copies, 1);
         var ctx = new Context(doc, data, rasterizer);
-        var t = ctx.Code;
-        t.Append(Inv($"SIZE {doc.Setup.WidthMm} mm,{doc.Setup.HeightMm} mm\r\n"));
+        var code = ctx.Code;
+        code.Append(Inv($"SIZE {doc.Setup.WidthMm} mm,{doc.Setup.HeightMm} mm\r\n"));
         // A media argument replaces the document's own media settings entirely.
         media ??= doc.Setup.Media;
-        t.Append(media.Sensing switch
+        code.Append(media.Sensing switch
         {
             MediaSensing.Gap => Inv($"GAP {media.GapMm} mm,0 mm\r\n"),
             MediaSensing.BlackMark => Inv($"BLINE {media.GapMm} mm,0 mm\r\n"),
             MediaSensing.Continuous => "GAP 0,0\r\n",
             _ => "",
         });
-        t.Append(media.Finish switch
+        code.Append(media.Finish switch
         {
             MediaFinish.TearOff => "SET CUTTER OFF\r\nSET PEEL OFF\r\nSET TEAR ON\r\n",
             MediaFinish.Peel => "SET CUTTER OFF\r\nSET PEEL ON\r\n",
@@ -37,8 +37,8 @@ public static class TsplRenderer
             MediaFinish.Rewind => ctx.Warn("Rewind is not supported in TSPL output yet; the printer keeps its own setting."),
             _ => "",
         });
-        t.Append("CODEPAGE UTF-8\r\n");
-        t.Append(doc.Setup.Orientation switch
+        code.Append("CODEPAGE UTF-8\r\n");
+        code.Append(doc.Setup.Orientation switch
         {
             PrintOrientation.Normal => "DIRECTION 1\r\n",
             PrintOrientation.Rotated180 => "DIRECTION 0\r\n",
@@ -46,7 +46,7 @@ public static class TsplRenderer
         });
         // REFERENCE 0,0 makes every coordinate below relative to the label's top-left corner. CLS
         // clears the image buffer and must come before all drawing.
-        t.Append("REFERENCE 0,0\r\nCLS\r\n");
+        code.Append("REFERENCE 0,0\r\nCLS\r\n");
 
         foreach (var obj in doc.Objects)
         {
@@ -62,8 +62,8 @@ public static class TsplRenderer
         }
 
         // One set of labels, printed copies times.
-        t.Append(Inv($"PRINT 1,{copies}\r\n"));
-        return new(t.ToString(), ctx.Warnings);
+        code.Append(Inv($"PRINT 1,{copies}\r\n"));
+        return new(code.ToString(), ctx.Warnings);
     }
 
     /// <summary>
@@ -342,7 +342,7 @@ public static class TsplRenderer
         {
             var words = symbol.Codewords;
             // The start code (103, 104 or 105) is written as !nnn and sets the initial code set.
-            var c = new StringBuilder(Inv($"!{words[0]:000}"));
+            var builder = new StringBuilder(Inv($"!{words[0]:000}"));
             var set = words[0] switch { 103 => 'A', 104 => 'B', _ => 'C' };
             // Index 0 is the start code. The last two codewords, the check character and the stop,
             // are not written.
@@ -352,20 +352,20 @@ public static class TsplRenderer
                 switch (word)
                 {
                     // FNC1
-                    case 102: c.Append("!102"); continue;
+                    case 102: builder.Append("!102"); continue;
                     // A switch is only written when it changes the set. Otherwise it falls through
                     // to the data path: 99 while already in set C is the digit pair 99, and
                     // likewise 100 in set B and 101 in set A.
-                    case 99: if (set != 'C') { c.Append("!099"); set = 'C'; continue; } break;
-                    case 100: if (set != 'B') { c.Append("!100"); set = 'B'; continue; } break;
-                    case 101: if (set != 'A') { c.Append("!101"); set = 'A'; continue; } break;
+                    case 99: if (set != 'C') { builder.Append("!099"); set = 'C'; continue; } break;
+                    case 100: if (set != 'B') { builder.Append("!100"); set = 'B'; continue; } break;
+                    case 101: if (set != 'A') { builder.Append("!101"); set = 'A'; continue; } break;
                 }
                 // Set C codewords are digit pairs, so 7 is written as 07. In sets A and B the
                 // character is the codeword plus 32, so 33 gives 'A'.
-                if (set == 'C') c.Append(word.ToString("00", CultureInfo.InvariantCulture));
-                else c.Append(Escape(((char)(word + 32)).ToString()));
+                if (set == 'C') builder.Append(word.ToString("00", CultureInfo.InvariantCulture));
+                else builder.Append(Escape(((char)(word + 32)).ToString()));
             }
-            return c.ToString();
+            return builder.ToString();
         }
 
         public void Shape(ShapeObject shape)

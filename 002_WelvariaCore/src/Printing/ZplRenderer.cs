@@ -120,7 +120,7 @@ public static class ZplRenderer
             if (warning != null) Warn(warning);
             bool reversed = TextColor.PrintsWhiteOnThermal(text.Color);
 
-            var (x, y, rotation) = Place(text);
+            var (x, y, quarterTurns) = Place(text);
 
             // Fonts other than the printer's own are rendered to a monochrome bitmap
             // when a rasterizer is available.
@@ -128,7 +128,7 @@ public static class ZplRenderer
             {
                 // If the rasterizer yields no picture the text is left out, and there is no
                 // fallback to a printer font.
-                var picture = PictureCode.Text(rasterizer, doc, text, value, size, rotation);
+                var picture = PictureCode.Text(rasterizer, doc, text, value, size, quarterTurns);
                 if (picture != null) Zpl.Append(PictureCode.Zpl(picture, reversed));
                 return;
             }
@@ -153,12 +153,12 @@ public static class ZplRenderer
                 ? char.ToUpperInvariant(f[0]) : '0';
             // ^FH is needed so the "_" hex escapes produced by Escape are decoded. ^FR prints the
             // field reversed for white text.
-            Zpl.Append(Inv($"^FO{x},{y}{(reversed ? "^FR" : "")}^A{font}{Orientation(rotation)},{height}^FB{Dots(text.WidthMm)},{lines},0,{justification}^FH^FD{Escape(value)}^FS\n"));
+            Zpl.Append(Inv($"^FO{x},{y}{(reversed ? "^FR" : "")}^A{font}{Orientation(quarterTurns)},{height}^FB{Dots(text.WidthMm)},{lines},0,{justification}^FH^FD{Escape(value)}^FS\n"));
         }
 
         public void Image(ImageObject image)
         {
-            var picture = PictureCode.Image(rasterizer, doc, image, Place(image).Rotation, w => Warn(w));
+            var picture = PictureCode.Image(rasterizer, doc, image, Place(image).QuarterTurns, w => Warn(w));
             if (picture != null) Zpl.Append(PictureCode.Zpl(picture, reversed: false));
         }
 
@@ -188,11 +188,11 @@ public static class ZplRenderer
             if (symbol.ModuleCount * module > Dots(barcode.WidthMm))
                 Warn($"Barcode '{Label(barcode)}' is wider than its box ({symbol.ModuleCount * module} dots needed, {Dots(barcode.WidthMm)} available).");
             var (x, y, quarterTurns) = Place(barcode);
-            int barHeight = Dots(barcode.HeightMm);
+            int boxHeight = Dots(barcode.HeightMm);
             // With human-readable text the bars take four fifths of the box. For example, a
             // 100-dot box leaves 80 dots of bars, and the text gets 100 - 80 - 4 = 16 dots (never
             // less than 10).
-            int total = barcode.ShowHumanReadable ? barHeight * 4 / 5 : barHeight;
+            int barHeight = barcode.ShowHumanReadable ? boxHeight * 4 / 5 : boxHeight;
             char orientation = Orientation(quarterTurns);
             char printText = barcode.ShowHumanReadable ? 'Y' : 'N';
 
@@ -201,12 +201,12 @@ public static class ZplRenderer
                 var codeSet = Code128.Encode(Gs1.ToCode128Data(Gs1.Parse(value)));
                 // GS1-128 turns the printer's text line off and prints the human-readable line as
                 // a separate field under the bars.
-                Zpl.Append(Inv($"^FO{x},{y}^BY{module},{3},{total}^BC{orientation},{total},N,N,N,N^FH^FD{Code128FieldData(codeSet)}^FS\n"));
+                Zpl.Append(Inv($"^FO{x},{y}^BY{module},{3},{barHeight}^BC{orientation},{barHeight},N,N,N,N^FH^FD{Code128FieldData(codeSet)}^FS\n"));
                 if (barcode.ShowHumanReadable && quarterTurns == 0)
                 {
-                    int textHeight = Math.Max(QrTopOffsetDots, barHeight - total - 4);
+                    int textHeight = Math.Max(QrTopOffsetDots, boxHeight - barHeight - 4);
                     int width = symbol.ModuleCount * module;
-                    Zpl.Append(Inv($"^FO{x},{y + total + 4}^A0N,{textHeight}^FB{width},1,0,C^FH^FD{Escape(symbol.HumanReadable)}^FS\n"));
+                    Zpl.Append(Inv($"^FO{x},{y + barHeight + 4}^A0N,{textHeight}^FB{width},1,0,C^FH^FD{Escape(symbol.HumanReadable)}^FS\n"));
                 }
                 else if (barcode.ShowHumanReadable)
                     Warn($"Barcode '{Label(barcode)}': the GS1 text line is not printed for rotated barcodes yet.");
@@ -218,24 +218,24 @@ public static class ZplRenderer
             if (barcode.Symbology == Symbology.Code128 &&
                 value.Any(char.IsControl))
             {
-                BarsAsGraphics(barcode, symbol, x, y, quarterTurns, module, total, barHeight);
+                BarsAsGraphics(barcode, symbol, x, y, quarterTurns, module, barHeight, boxHeight);
                 return;
             }
 
             var (command, data) = barcode.Symbology switch
             {
-                Symbology.Code128 => ($"^BC{orientation},{total},{printText},N,N,N", Code128FieldData(Code128.Encode(value))),
-                Symbology.Code39 => ($"^B3{orientation},N,{total},{printText},N", symbol.Data),
-                Symbology.Ean13 => ($"^BE{orientation},{total},{printText},N", symbol.Data[..12]),
-                Symbology.Ean8 => ($"^B8{orientation},{total},{printText},N", symbol.Data[..7]),
-                Symbology.UpcA => ($"^BU{orientation},{total},{printText},N,Y", symbol.Data[..11]),
-                Symbology.UpcE => ($"^B9{orientation},{total},{printText},N,Y", UpcEPrinterData(symbol.Data)),
+                Symbology.Code128 => ($"^BC{orientation},{barHeight},{printText},N,N,N", Code128FieldData(Code128.Encode(value))),
+                Symbology.Code39 => ($"^B3{orientation},N,{barHeight},{printText},N", symbol.Data),
+                Symbology.Ean13 => ($"^BE{orientation},{barHeight},{printText},N", symbol.Data[..12]),
+                Symbology.Ean8 => ($"^B8{orientation},{barHeight},{printText},N", symbol.Data[..7]),
+                Symbology.UpcA => ($"^BU{orientation},{barHeight},{printText},N,Y", symbol.Data[..11]),
+                Symbology.UpcE => ($"^B9{orientation},{barHeight},{printText},N,Y", UpcEPrinterData(symbol.Data)),
                 _ => throw new InvalidOperationException(),
             };
             // Code 128 field data is already escaped per character, and escaping it again would
             // break its ">" codes.
             string field = barcode.Symbology == Symbology.Code128 ? data : Escape(data);
-            Zpl.Append(Inv($"^FO{x},{y}^BY{module},{3},{total}{command}^FH^FD{field}^FS\n"));
+            Zpl.Append(Inv($"^FO{x},{y}^BY{module},{3},{barHeight}{command}^FH^FD{field}^FS\n"));
         }
 
         private void Matrix(BarcodeObject barcode, MatrixSymbol symbol, string value)
@@ -297,9 +297,7 @@ public static class ZplRenderer
             // On a quarter turn the drawn grid has cols rows and rows columns.
             var (outRows, outCols) = turns % 2 == 1 ? (cols, rows) : (rows, cols);
             int drawnWidth = outCols * module;
-            int baseX = Dots(barcode.X);
-            int x, y = Dots(barcode.Y);
-            x = baseX;
+            int x = Dots(barcode.X), y = Dots(barcode.Y);
             // For odd turns the symbol is centred in its box; otherwise it sits at the box's
             // top-left corner.
             if (turns % 2 == 1)
@@ -488,7 +486,7 @@ public static class ZplRenderer
             return value;
         }
 
-        private (int X, int Y, int Rotation) Place(LabelObject obj)
+        private (int X, int Y, int QuarterTurns) Place(LabelObject obj)
         {
             int quarterTurns = QuarterTurns(obj);
             if (quarterTurns % 2 == 0)
