@@ -43,7 +43,7 @@ public static class Code39
             // '0' one. With three wide elements a character is 15 modules, so n characters give
             // 16(n + 2) − 1 modules, e.g. 47 for "A".
             for (var i = 0; i < 9; i++)
-                modules.AddRange(Enumerable.Repeat(i % 2 == 0, pattern[i] == '1' ? 3 : 1));
+                modules.AddRange(Enumerable.Repeat(i % 2 == 0, pattern[i] == '1' ? BarcodeEncoder.Code39WideRatio : 1));
         }
 
         // '*' is the start/stop character; the display text shows it around the message.

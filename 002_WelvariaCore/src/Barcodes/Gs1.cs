@@ -144,14 +144,14 @@ public static partial class Gs1
     {
         // 'ñ' stands for FNC1 in the Code 128 data, e.g. (01)09501101530003(10)LOT1(21)7 gives
         // ñ010950110153000310LOT1ñ217.
-        var data = new StringBuilder().Append('ñ'); // FNC1 in first position
+        var data = new StringBuilder().Append(MatrixEncoder.PrinterFnc1); // FNC1 in first position
         for (var i = 0; i < elements.Count; i++)
         {
             data.Append(elements[i].Ai);
             data.Append(elements[i].Value);
             // The last element gets no separator; the end of the symbol closes it.
             if (i < elements.Count - 1 && NeedsSeparator(elements[i].Ai))
-                data.Append('ñ'); // separator after a variable-length AI
+                data.Append(MatrixEncoder.PrinterFnc1); // separator after a variable-length AI
         }
 
         return data.ToString();
@@ -162,7 +162,7 @@ public static partial class Gs1
     public static string FromRaw(string raw)
     {
         // Both 'ñ' and GS (U+001D) are taken as separators.
-        var data = raw.Replace('ñ', '\u001D').TrimStart('\u001D'); // leading FNC1 not displayed
+        var data = raw.Replace(MatrixEncoder.PrinterFnc1, '\u001D').TrimStart('\u001D'); // leading FNC1 not displayed
         var readable = new StringBuilder();
         var position = 0;
         while (position < data.Length)

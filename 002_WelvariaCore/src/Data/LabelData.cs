@@ -37,7 +37,7 @@ public static class LabelData
     /// <param name="parameters">Values for '?' markers (see <see cref="DatabaseSource.QueryAsync"/>);
     /// when absent, the ones the label document carries.</param>
     public static async Task<DataTable> LoadAsync(LabelDataSource source, string? labelPath,
-        string? secret = null, int maxRows = 100_000, CancellationToken cancellationToken = default,
+        string? secret = null, int maxRows = DatabaseSource.DefaultMaxRows, CancellationToken cancellationToken = default,
         IReadOnlyDictionary<string, string?>? parameters = null)
     {
         if (source.Kind == DataSourceKind.File)

@@ -32,11 +32,11 @@ public static class BarcodeGeometry
     /// Unterhalb der Auflösung des Druckers ist eine feinere Modulbreite wirkungslos.
     /// </summary>
     public static int ModuleDots(decimal moduleWidthMm, int dpi) =>
-        Math.Max(1, (int)Math.Round(moduleWidthMm * dpi / 25.4m, MidpointRounding.AwayFromZero));
+        Math.Max(1, (int)Math.Round(moduleWidthMm * dpi / Length.MmPerInch, MidpointRounding.AwayFromZero));
 
     /// <summary>Umrechnung von Punkten in mm, gerundet auf drei Nachkommastellen.</summary>
     public static decimal DotsToMm(int dots, int dpi) =>
-        Math.Round(dots * 25.4m / dpi, 3);
+        Math.Round(dots * Length.MmPerInch / dpi, 3);
 
     /// <summary>
     /// Das Symbol so, wie der Drucker es sieht — <c>null</c>, wenn die Symbologie nicht unterstützt wird,
@@ -93,7 +93,7 @@ public static class BarcodeGeometry
     public static decimal? ModuleWidthForTarget(LabelDocument doc, BarcodeObject barcode, decimal targetWidthMm) =>
         ModuleCount(doc, barcode) is not { } modules ? null
             : DotsToMm(Math.Max(1, (int)Math.Round(
-                targetWidthMm * doc.Setup.Dpi / 25.4m / modules,
+                targetWidthMm * doc.Setup.Dpi / Length.MmPerInch / modules,
                 MidpointRounding.AwayFromZero)), doc.Setup.Dpi);
 
     /// <summary>

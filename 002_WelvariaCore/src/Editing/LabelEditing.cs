@@ -306,11 +306,11 @@ public static class LabelEditing
         var (pStart, pStop) = end == EditHandle.LineStart ? (tip, anchor) : (anchor, tip);
         // Both endpoints are snapped, then width and height come from the snapped points, so each
         // end lands on the grid. Negative sizes are kept.
-        var snappedStart = Snap(pStart.X);
-        var snappedStop = Snap(pStart.Y);
+        var startX = Snap(pStart.X);
+        var startY = Snap(pStart.Y);
         // Rotation resets to 0 because the endpoints are now absolute document positions.
-        return new ObjectBox(snappedStart, snappedStop,
-            Snap(pStop.X) - snappedStart, Snap(pStop.Y) - snappedStop, 0m);
+        return new ObjectBox(startX, startY,
+            Snap(pStop.X) - startX, Snap(pStop.Y) - startY, 0m);
     }
 
     /// <summary>Rotate <paramref name="p"/> by <paramref name="degrees"/> (clockwise in screen coords) about <paramref name="centre"/>.</summary>

@@ -71,8 +71,8 @@ public static partial class ObjectFactory
             // Drag corners, snapped; sizes floored at 0.5mm so a snap can't make a zero-size piece.
             obj.X = LabelEditing.Snap(Math.Min(start.X, end.X));
             obj.Y = LabelEditing.Snap(Math.Min(start.Y, end.Y));
-            obj.WidthMm = Math.Max(LabelEditing.Snap(Math.Abs(end.X - start.X)), 0.5m);
-            obj.HeightMm = Math.Max(LabelEditing.Snap(Math.Abs(end.Y - start.Y)), 0.5m);
+            obj.WidthMm = Math.Max(LabelEditing.Snap(Math.Abs(end.X - start.X)), LabelEditing.MinSizeMm);
+            obj.HeightMm = Math.Max(LabelEditing.Snap(Math.Abs(end.Y - start.Y)), LabelEditing.MinSizeMm);
             // A barcode's module width follows the dragged width.
             if (obj is BarcodeObject dragBarcode && BarcodeGeometry.ModuleWidthForTarget(doc, dragBarcode, obj.WidthMm) is { } moduleWidth)
                 dragBarcode.ModuleWidthMm = moduleWidth;

@@ -230,7 +230,7 @@ public static class LabelValidator
         var barcodeExtent = PrintedExtent(barcode);
         // Without parts, the whole label is the container. With parts, it is the first part fully
         // holding the barcode, or null when none does, which skips the edge check below.
-        var part = doc.Parts.Count == 0 ? (Rect?)doc.Setup.Bounds : doc.Parts.FirstOrDefault(p => p.Bounds.Contains(barcodeExtent))?.Bounds;
+        var container = doc.Parts.Count == 0 ? doc.Setup.Bounds : doc.Parts.FirstOrDefault(p => p.Bounds.Contains(barcodeExtent))?.Bounds;
 
         foreach (var zone in BarcodeGeometry.QuietZones(doc, barcode))
         {
@@ -249,7 +249,7 @@ public static class LabelValidator
             var metric = $"{Mm.Format(Math.Round(zone.WidthMm, 1))} mm ({modules}× {(BarcodeEncoder.IsMatrix(barcode.Symbology) ? "module size" : "bar width")})";
 
             // Cross the cut into another part and the barcode prints without its zone there.
-            if (part is { } parent && !parent.Contains(zoneExtent))
+            if (container is { } parent && !parent.Contains(zoneExtent))
                 issues.Add(Issue("barcode.quietZoneEdge",
                     $"Barcode '{name}': the {zone.Side} quiet zone runs {(doc.Parts.Count > 0 ? "past the cut" : "off the label")}. " +
                     $"Leave {metric} clear so scanners find the barcode quickly."));
@@ -319,9 +319,9 @@ public static class LabelValidator
     {
         // Coordinates are rounded to 0.001 mm, so rotation noise such as 50.0000000001 compares
         // equal to an exact edge at 50.
-        var x = Q(corners.Min(c => c.X));
-        var y = Q(corners.Min(c => c.Y));
-        return new Rect(x, y, Q(corners.Max(c => c.X)) - x, Q(corners.Max(c => c.Y)) - y);
+        var x = RoundMm(corners.Min(c => c.X));
+        var y = RoundMm(corners.Min(c => c.Y));
+        return new Rect(x, y, RoundMm(corners.Max(c => c.X)) - x, RoundMm(corners.Max(c => c.Y)) - y);
     }
 
     /// <summary>Where an object is actually drawn — the bounds of its corners for a rotated object.</summary>
@@ -337,5 +337,5 @@ public static class LabelValidator
     /// Decimal rounding defaults to banker's rounding: 0.0005 becomes 0.000, and 0.0015 becomes
     /// 0.002.
     /// </summary>
-    internal static decimal Q(double v) => Math.Round((decimal)v, 3);
+    internal static decimal RoundMm(double v) => Math.Round((decimal)v, 3);
 }
