@@ -196,11 +196,11 @@ public partial class DataSourceWindow : Window
         {
             // Stops at 100,000 rows. For example, 750 rows of 5 columns reads "750 rows, 5
             // columns; the first 500 are shown".
-            var table = await LabelData.LoadAsync(source, _labelPath, secret, 100_000);
+            var table = await LabelData.LoadAsync(source, _labelPath, secret, DatabaseSource.DefaultMaxRows);
             SetTable(table);
             Show($"{table.Rows.Count:N0} row{(table.Rows.Count == 1 ? "" : "s")}, " +
                  $"{table.Columns.Count} column{(table.Columns.Count == 1 ? "" : "s")}" +
-                 (table.Truncated ? $" (stopped at {100_000:N0} rows)" : "") +
+                 (table.Truncated ? $" (stopped at {DatabaseSource.DefaultMaxRows:N0} rows)" : "") +
                  (table.Rows.Count > PreviewRows ? $"; the first {PreviewRows} are shown" : ""), error: false);
         }
         catch (Exception ex) when (ex is FormatException or System.Data.Common.DbException

@@ -306,7 +306,7 @@ public partial class MainWindow : Window
         }
         // The offset grows with each paste since the last copy (2, 4, 6 …), so repeated pastes
         // don't stack on top of each other.
-        var pasted = ObjectClipboard.Paste(_doc, text, 2m * (_pasteCount + 1));
+        var pasted = ObjectClipboard.Paste(_doc, text, ObjectClipboard.PasteOffsetMm * (_pasteCount + 1));
         if (pasted.Count == 0)
         {
             return;

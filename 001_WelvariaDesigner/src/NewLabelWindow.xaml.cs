@@ -58,12 +58,11 @@ public partial class NewLabelWindow : Window
         // numbers because 75 in a box may not be exactly 75 mm after the round trip.
         if (WidthBox.Text.Trim() == Length.Format(DefaultWidthMm, DesignerSettings.Unit, 2))
         {
-            // This literal and DefaultWidthMm carry the same value and must change together.
-            width = 75;
+            width = DefaultWidthMm;
         }
         if (HeightBox.Text.Trim() == Length.Format(DefaultHeightMm, DesignerSettings.Unit, 2))
         {
-            height = 38;
+            height = DefaultHeightMm;
         }
 
         Result = new LabelDocument

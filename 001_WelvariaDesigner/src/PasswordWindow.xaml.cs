@@ -1,4 +1,5 @@
 using System.Windows;
+using Welvaria.Core.Local;
 
 namespace Welvaria.Designer;
 
@@ -35,9 +36,9 @@ public partial class PasswordWindow : Window
         {
             error = "Enter a user name.";
         }
-        else if (PasswordBox.Password.Length < 6)
+        else if (PasswordBox.Password.Length < UserStore.MinPasswordLength)
         {
-            error = $"A password must be at least {6} characters.";
+            error = $"A password must be at least {UserStore.MinPasswordLength} characters.";
         }
         else if (PasswordBox.Password != ConfirmBox.Password)
         {

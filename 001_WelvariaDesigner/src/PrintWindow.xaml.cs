@@ -200,7 +200,7 @@ public partial class PrintWindow : Window
             : (int)(chosen ?? PrinterCode.Guess(IsNetwork ? null : key));
         var gaps = _saved.Gaps;
         // A printer without a saved gap starts at 3.
-        var gap = gaps is not null && gaps.TryGetValue(key, out var g) ? g : 3;
+        var gap = gaps is not null && gaps.TryGetValue(key, out var g) ? g : EzplRenderer.DefaultGapMm;
         GapBox.Text = Length.Format(gap, DesignerSettings.Unit, 2);
     }
 
@@ -513,7 +513,7 @@ public partial class PrintWindow : Window
             // A truncated result says where it stopped, so a partial table isn't mistaken for the
             // whole query.
             _tableSource = $"{table.Rows.Count:N0} row{(table.Rows.Count == 1 ? "" : "s")}"
-                + (table.Truncated ? $" (stopped at {100000:N0})" : "");
+                + (table.Truncated ? $" (stopped at {DatabaseSource.DefaultMaxRows:N0})" : "");
             StatusText.Visibility = Visibility.Collapsed;
             // The connection is saved only after a query returns rows, encrypted for the current
             // Windows user.
@@ -719,7 +719,7 @@ public partial class PrintWindow : Window
         }
 
         // 3 is used when the language isn't EZPL, where the gap box isn't read.
-        var gap = 3m;
+        var gap = EzplRenderer.DefaultGapMm;
         if (OutputLanguage == PrinterOutputLanguage.Ezpl
             && (!Length.TryParse(GapBox.Text, DesignerSettings.Unit, out gap) || gap is < 0 or > 50))
         {
@@ -896,7 +896,7 @@ public partial class PrintWindow : Window
                 // The driver renders and spools the job, which can take a while;
                 // progress is reported per label or row.
                 var started = false;
-                var reading = new Progress<int>(n =>
+                var progress = new Progress<int>(n =>
                 {
                     started = true;
                     Progress.Value = n;
@@ -915,7 +915,7 @@ public partial class PrintWindow : Window
                 try
                 {
                     warnings = await Rendering.DriverPrinting.PrintAsync(printer.DisplayName, plan,
-                        "welvaria - " + _doc.Name, reading, _printing.Token);
+                        "welvaria - " + _doc.Name, progress, _printing.Token);
                 }
                 finally { waiting.Stop(); }
             }
@@ -999,7 +999,7 @@ public partial class PrintWindow : Window
     /// <summary>The first-last range of each serial number the run prints, in order.</summary>
     private string? SerialRanges(IReadOnlyDictionary<string, long> first, int labels)
     {
-        var done = _doc.Fields
+        var ranges = _doc.Fields
             .Where(f => f.Source == FieldSource.Serial && first.ContainsKey(f.Name))
             .Select(f =>
             {
@@ -1008,13 +1008,13 @@ public partial class PrintWindow : Window
                 // RepeatEach 3 use 4 numbers. With Step 1 and a first value of 100, that shows
                 // 100–103. Math.Max keeps a zero or negative RepeatEach from dividing by zero.
                 var prints = (labels + Math.Max(1, serial.RepeatEach) - 1) / Math.Max(1, serial.RepeatEach);
-                var last = first[f.Name];
+                var firstNumber = first[f.Name];
                 return prints > 1
-                    ? $"{f.Name} {serial.Format(last)}–{serial.Format(last + serial.Step * (prints - 1))}"
-                    : $"{f.Name} {serial.Format(last)}";
+                    ? $"{f.Name} {serial.Format(firstNumber)}–{serial.Format(firstNumber + serial.Step * (prints - 1))}"
+                    : $"{f.Name} {serial.Format(firstNumber)}";
             })
             .ToList();
-        return done.Count == 0 ? null : string.Join("; ", done);
+        return ranges.Count == 0 ? null : string.Join("; ", ranges);
     }
 
     /// <summary>

@@ -434,7 +434,7 @@ public sealed class PropertiesPanel : ScrollViewer
         if (obj is TextObject)
         {
             var insert = Symbols.Select(sym => new KeyValuePair<string, string>(sym.Char, sym.Char + "   " + sym.Name));
-            InsertativeField("Insert symbol", insert, "Insert a symbol into the value, e.g. MRP ₹ 28.00");
+            InsertField("Insert symbol", insert, "Insert a symbol into the value, e.g. MRP ₹ 28.00");
         }
         if (doc.Fields.Count == 0)
         {
@@ -443,7 +443,7 @@ public sealed class PropertiesPanel : ScrollViewer
         else if (obj.FieldName is null)
         {
             var insert = doc.Fields.Select(f => new KeyValuePair<string, string>(FieldTemplate.Placeholder(f.Name), f.Name));
-            InsertativeField("Insert field", insert, "Insert a data field into the value, e.g. Batch: {Batch}");
+            InsertField("Insert field", insert, "Insert a data field into the value, e.g. Batch: {Batch}");
             Hint("Mix data with text: {Field} is replaced by the field's value, e.g. Batch: {Batch}. Use {{ and }} for braces.");
         }
 
@@ -463,7 +463,7 @@ public sealed class PropertiesPanel : ScrollViewer
         }
 
         // A dropdown that inserts the chosen item into the value box.
-        void InsertativeField(string label, IEnumerable<KeyValuePair<string, string>> items, string tip)
+        void InsertField(string label, IEnumerable<KeyValuePair<string, string>> items, string tip)
         {
             var insert = new ComboBox { ItemsSource = items.ToArray(), DisplayMemberPath = "Value", SelectedValuePath = "Key", ToolTip = tip };
             insert.SelectionChanged += (_, _) =>
