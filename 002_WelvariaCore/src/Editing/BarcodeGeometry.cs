@@ -4,43 +4,43 @@ using Welvaria.Core.Labels;
 namespace Welvaria.Core.Editing;
 
 /// <summary>
-/// Eine ruhige Zone an einer Seite des Barcodes, rotiert um den Mittelpunkt des Objekts (alle vier Ecken in mm).
+/// A quiet zone on one side of the barcode, turned about the object's centre (all four corners in mm).
 /// </summary>
 public sealed record QuietZone(string Side, decimal WidthMm, IReadOnlyList<PointMm> Corners);
 
 /// <summary>
-/// Die Geometrie eines Barcodes, abgeleitet aus seiner Modulbreite.
+/// The geometry of a barcode, derived from its module width.
 ///
-/// Das Symbol ist eine Zahl von Modulen. Diese Klasse modelliert die Beziehung zwischen der
-/// <b>Modulbreite</b> in mm (der Eigenschaft des Objekts) und seiner <b>Breite in mm</b> (die sich
-/// daraus ergibt) — und das in beide Richtungen:
+/// The symbol is a number of modules. This class models the relation between the
+/// <b>module width</b> in mm (the object's property) and its <b>width in mm</b> (which
+/// follows from it) — in both directions:
 /// <list type="bullet">
-///   <item><em>Modulbreite ändern → Breite folgt.</em> Macht der Designer die Strichdichte feiner,
-///         wird der Code schmaler.</item>
-///   <item><em>Breite ändern → Modulbreite folgt.</em> Zieht er den Code auf eine vorgegebene Breite,
-///         wird sein Modul breiter und damit besser druckbar.</item>
+///   <item><em>Change the module width → the width follows.</em> When the designer makes the bars finer,
+///         the code gets narrower.</item>
+///   <item><em>Change the width → the module width follows.</em> When the code is dragged to a given width,
+///         its module gets wider and so prints better.</item>
 /// </list>
 /// </summary>
 public static class BarcodeGeometry
 {
-    /// <summary>Ob die Breite nach der Modulbreite gerechnet werden kann — die Symbologie wird vom Encoder unterstützt.</summary>
+    /// <summary>Whether the width can be worked out from the module width — the encoder supports the symbology.</summary>
     public static bool IsAutoWidth(BarcodeObject barcode) =>
         BarcodeEncoder.IsSupported(barcode.Symbology);
 
     /// <summary>
-    /// Die Modulbreite auf ganze Druckerpunkte gerundet (Mitte weg von null, mindestens ein Punkt).
-    /// Unterhalb der Auflösung des Druckers ist eine feinere Modulbreite wirkungslos.
+    /// The module width rounded to whole printer dots (midpoint away from zero, at least one dot).
+    /// Below the printer's resolution a finer module width has no effect.
     /// </summary>
     public static int ModuleDots(decimal moduleWidthMm, int dpi) =>
         Math.Max(1, (int)Math.Round(moduleWidthMm * dpi / Length.MmPerInch, MidpointRounding.AwayFromZero));
 
-    /// <summary>Umrechnung von Punkten in mm, gerundet auf drei Nachkommastellen.</summary>
+    /// <summary>Dots converted to mm, rounded to three decimals.</summary>
     public static decimal DotsToMm(int dots, int dpi) =>
         Math.Round(dots * Length.MmPerInch / dpi, 3);
 
     /// <summary>
-    /// Das Symbol so, wie der Drucker es sieht — <c>null</c>, wenn die Symbologie nicht unterstützt wird,
-    /// sich keine Daten auflösen lassen oder die Daten nicht kodierbar sind.
+    /// The symbol as the printer sees it — <c>null</c> when the symbology is not supported,
+    /// no data can be resolved or the data cannot be encoded.
     /// </summary>
     public static IEncodedSymbol? Symbol(
         LabelDocument doc, BarcodeObject barcode, IReadOnlyDictionary<string, string>? data = null)
@@ -57,38 +57,38 @@ public static class BarcodeGeometry
         }
         catch (BarcodeDataException)
         {
-            // nicht kodierbare Daten enden wie der fehlende Code
+            // data that cannot be encoded ends like a missing code
             return null;
         }
     }
 
-    /// <summary>Die Zahl der Modulspalten des Symbols.</summary>
+    /// <summary>The number of module columns of the symbol.</summary>
     public static int? ModuleCount(
         LabelDocument doc, BarcodeObject barcode, IReadOnlyDictionary<string, string>? data = null) =>
         Symbol(doc, barcode, data)?.Columns;
 
-    /// <summary>Die Breite in mm, die der Code mit seiner Modulbreite annimmt.</summary>
+    /// <summary>The width in mm that the code takes with its module width.</summary>
     public static decimal? SymbolWidthMm(
         LabelDocument doc, BarcodeObject barcode, IReadOnlyDictionary<string, string>? data = null) =>
         ModuleCount(doc, barcode, data) is { } modules
             ? DotsToMm(modules * ModuleDots(barcode.ModuleWidthMm, doc.Setup.Dpi), doc.Setup.Dpi)
             : null;
 
-    /// <summary>Die Höhe in mm, die der Code mit der Modulbreite annimmt.</summary>
+    /// <summary>The height in mm that the code takes with the module width.</summary>
     public static decimal? SymbolHeightMm(LabelDocument doc, BarcodeObject barcode) =>
         Symbol(doc, barcode)?.Rows is { } rows
             ? DotsToMm(rows * ModuleDots(barcode.ModuleWidthMm, doc.Setup.Dpi), doc.Setup.Dpi)
             : null;
 
-    /// <summary>Ob die Symbologie ein Matrixcode ist.</summary>
+    /// <summary>Whether the symbology is a matrix code.</summary>
     public static bool IsMatrix(BarcodeObject barcode) =>
         BarcodeEncoder.IsMatrix(barcode.Symbology);
 
     /// <summary>
-    /// Die Modulbreite in mm, mit der der Code eine gegebene Breite möglichst genau erreicht.
+    /// The module width in mm with which the code comes as close as it can to a given width.
     ///
-    /// Über die Punkte formuliert: die Modulbreite wird auf ganze Druckerpunkte gerundet, also entstehen
-    /// genau die Module, die auch gedruckt werden.
+    /// Worked out in dots: the module width is rounded to whole printer dots, so it gives exactly
+    /// the modules that are printed.
     /// </summary>
     public static decimal? ModuleWidthForTarget(LabelDocument doc, BarcodeObject barcode, decimal targetWidthMm) =>
         ModuleCount(doc, barcode) is not { } modules ? null
@@ -97,8 +97,8 @@ public static class BarcodeGeometry
                 MidpointRounding.AwayFromZero)), doc.Setup.Dpi);
 
     /// <summary>
-    /// Breite und Höhe nach der Modulbreite übernehmen. Die Anker bestimmen, welche Kante beim Schrumpfen
-    /// oder Wachsen stehen bleibt. Gibt zurück, ob sich das Objekt geändert hat.
+    /// Takes the width and height from the module width. The anchors decide which edge stays put when
+    /// the code shrinks or grows. Returns whether the object changed.
     /// </summary>
     public static bool SyncWidth(
         LabelDocument doc, BarcodeObject barcode, bool anchorRight = false, bool anchorBottom = false)
@@ -123,14 +123,14 @@ public static class BarcodeGeometry
     }
 
     /// <summary>
-    /// Die an den Druckerpunkt gerastete Modulbreite in mm.
+    /// The module width snapped to printer dots, in mm.
     /// </summary>
     public static decimal ModuleMm(LabelDocument doc, BarcodeObject barcode) =>
         DotsToMm(ModuleDots(barcode.ModuleWidthMm, doc.Setup.Dpi), doc.Setup.Dpi);
 
     /// <summary>
-    /// Die um die Drehung des Objekts rotierten ruhigen Zonen — links und rechts immer, oben und unten nur,
-    /// wo die Symbologie sie verlangt. Nur die Ecken, die Geometrie selbst, ohne Farbe und Anzeige.
+    /// The quiet zones, turned with the object — left and right always, top and bottom only where
+    /// the symbology asks for them. Only the corners, the geometry itself, with no colour or display.
     /// </summary>
     public static IReadOnlyList<QuietZone> QuietZones(LabelDocument doc, BarcodeObject barcode)
     {
@@ -176,8 +176,8 @@ public static class BarcodeGeometry
     }
 
     /// <summary>
-    /// Die Breite und Höhe jedes Barcodes nach seiner Modulbreite rechnen. Gibt zurück, ob sich ein
-    /// Objekt geändert hat.
+    /// Works out the width and height of every barcode from its module width. Returns whether any
+    /// object changed.
     /// </summary>
     public static bool SyncAll(LabelDocument doc)
     {

@@ -1,6 +1,6 @@
 namespace Welvaria.Core.Editing;
 
-/// <summary>Das Rechteck eines Objekts (X/Y/Breite/Höhe in mm plus Drehung).</summary>
+/// <summary>An object's rectangle (X/Y/width/height in mm, plus rotation).</summary>
 public readonly record struct ObjectBox(decimal X, decimal Y, decimal Width, decimal Height, decimal Rotation)
 {
     public static ObjectBox Of(Labels.LabelObject obj) => new(obj.X, obj.Y, obj.WidthMm, obj.HeightMm, obj.Rotation);
@@ -18,6 +18,6 @@ public readonly record struct ObjectBox(decimal X, decimal Y, decimal Width, dec
         obj.Rotation = Rotation;
     }
 
-    /// <summary>Der Mittelpunkt des Rechtecks in mm.</summary>
+    /// <summary>The centre of the rectangle in mm.</summary>
     public PointMm Center => new((double)(X + Width / 2), (double)(Y + Height / 2));
 }

@@ -1,4 +1,4 @@
 namespace Welvaria.Core.Editing;
 
-/// <summary>Ein Punkt in mm für die Barcode-Geometrie.</summary>
+/// <summary>A point in mm for the barcode geometry.</summary>
 public readonly record struct PointMm(double X, double Y);
