@@ -7,7 +7,7 @@ using Microsoft.Data.SqlClient;
 
 namespace Welvaria.Core.Data;
 
-/// <summary>THE DATA FROM A DATABASE QUERY: SQL Server, or any installed ODBC data source.</summary>
+/// <summary>The data from a database query: SQL Server, or any installed ODBC data source.</summary>
 public static partial class DatabaseSource
 {
     /// <summary>At most this many rows are read; a longer result comes back marked as truncated.</summary>
@@ -15,7 +15,7 @@ public static partial class DatabaseSource
 
     public static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(30);
 
-    /// <summary>CONNECTS TO `connectionString`, RUNS `query` with the given `@name` parameter values, READS THE RESULT SET INTO A DataTable (header row from the column names, "Column N" for a blank one; every field read as text the way the database reports it; at most maxRows rows, more marks the table as truncated). `query` must be a single SELECT (comments aside); the connection is closed again before returning, even on a bad query. Bad connection details, a bad query and a missing parameter value throw FormatException.</summary>
+    /// <summary>Connects to `connectionString`, runs `query` with the given `@name` parameter values, reads the result set into a DataTable (header row from the column names, "Column N" for a blank one; every field read as text the way the database reports it; at most maxRows rows, more marks the table as truncated). `query` must be a single SELECT (comments aside); the connection is closed again before returning, even on a bad query. Bad connection details, a bad query and a missing parameter value throw FormatException.</summary>
     public static async Task<DataTable> QueryAsync(DatabaseKind kind, string connectionString, string query, int maxRows = DefaultMaxRows, CancellationToken cancellationToken = default, IReadOnlyDictionary<string, string>? parameters = null)
     {
         // The query is checked before any connection is made, so a rejected query never opens one.
@@ -98,7 +98,7 @@ public static partial class DatabaseSource
         }
     }
 
-    /// <summary>THROWS IF `query` ISN'T A SINGLE SELECT statement (leading comments allowed).</summary>
+    /// <summary>Throws if `query` isn't a single SELECT statement (leading comments allowed).</summary>
     public static void CheckQuery(string query)
     {
         // Comments become a space so the tokens on either side stay apart. Literals are matched in
@@ -117,7 +117,7 @@ public static partial class DatabaseSource
     /// <summary>THE `@name` PARAMETERS `query` REFERENCES, first-appearance order, without @ marks and case-insensitively deduped.</summary>
     public static IReadOnlyList<string> ParameterNames(string query) => [.. ParameterMatches(query).Select(m => m.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase)];
 
-    // REFERENCE OCCURRENCES ONLY: an @name inside a string literal or a comment isn't a parameter.
+    // Reference occurrences only: an @name inside a string literal or a comment isn't a parameter.
     // The blanking keeps the length, so the matches' positions index the original query
     // (AddParameters' OdbcCommand branch rewrites the query text at them).
     private static List<Match> ParameterMatches(string query)
@@ -166,7 +166,7 @@ public static partial class DatabaseSource
         return parameter;
     }
 
-    /// <summary>THE FIELD AS TEXT: null reads as blank, dates and times in ISO form, numbers with the invariant culture, and binary columns (BLOBs) as blank rather than garbage.</summary>
+    /// <summary>The field as text: null reads as blank, dates and times in ISO form, numbers with the invariant culture, and binary columns (BLOBs) as blank rather than garbage.</summary>
     public static string Text(object? value) => value switch
     {
         null or DBNull => "",
@@ -204,7 +204,7 @@ public static partial class DatabaseSource
     [GeneratedRegex(@"'(?:[^']|'')*'")]
     private static partial Regex Strings();
 
-    // WHICHEVER OF A STRING LITERAL OR A COMMENT STARTS FIRST.
+    // Whichever of a string literal or a comment starts first.
     [GeneratedRegex(@"'(?:[^']|'')*'|--[^\r\n]*|/\*.*?\*/", RegexOptions.Singleline)]
     private static partial Regex StringsOrComments();
 }

@@ -101,7 +101,7 @@ public static partial class ObjectFactory
         return obj;
     }
 
-    /// <summary>THE DEFAULT SIZE of a new object of this kind, in millimetres, width then height.</summary>
+    /// <summary>The default size of a new object of this kind, in millimetres, width then height.</summary>
     public static (decimal Width, decimal Height) DefaultSize(NewObjectKind kind)
     {
         (int w, int h) = kind switch
@@ -117,7 +117,7 @@ public static partial class ObjectFactory
     }
 
     /// <summary>
-    /// THE NEXT NUMBERED NAME "prefix N" after the highest N already in use with that prefix,
+    /// The next numbered name "prefix N" after the highest N already in use with that prefix,
     /// so a new object's name doesn't collide with an existing one.
     /// </summary>
     public static string NextName(string prefix, IEnumerable<LabelObject> existing)

@@ -26,11 +26,11 @@ public sealed class UndoHistory
     public bool CanUndo => _index > 0;
     public bool CanRedo => _index < _states.Count - 1;
 
-    /// <summary>EDITED SINCE THE LAST MarkSaved (or since the initial state was recorded).</summary>
+    /// <summary>Edited since the last MarkSaved (or since the initial state was recorded).</summary>
     public bool IsDirty => _index != _savedIndex;
 
     /// <summary>
-    /// SNAPSHOT THE CURRENT DOCUMENT, dropping the redo stack (a new edit diverges).
+    /// Snapshots the current document, dropping the redo stack (a new edit diverges).
     /// If the snapshot equals the current state, nothing is added. Evicts the oldest past the
     /// limit. Returns whether it added a step.
     /// </summary>
@@ -55,21 +55,21 @@ public sealed class UndoHistory
         return true;
     }
 
-    /// <summary>STEP BACK, returning A FRESH DOCUMENT RESTORED FROM THE EARLIER STATE.</summary>
+    /// <summary>Steps back, returning a fresh document restored from the earlier state.</summary>
     public LabelDocument Undo()
     {
         if (!CanUndo) throw new InvalidOperationException("Nothing to undo.");
         return Restore(_states[--_index]);
     }
 
-    /// <summary>STEP FORWARD, returning A FRESH DOCUMENT RESTORED FROM THE LATER STATE.</summary>
+    /// <summary>Steps forward, returning a fresh document restored from the later state.</summary>
     public LabelDocument Redo()
     {
         if (!CanRedo) throw new InvalidOperationException("Nothing to redo.");
         return Restore(_states[++_index]);
     }
 
-    /// <summary>THE CURRENT STATE IS NOW THE SAVED ONE (document saved - the dirty marker clears).</summary>
+    /// <summary>The current state is now the saved one (document saved - the dirty marker clears).</summary>
     public void MarkSaved() => _savedIndex = _index;
 
     // The images stay out of the JSON: the snapshot keeps its own copy of the image map, sharing
