@@ -34,7 +34,7 @@ public static class LabelData
 
     /// <summary>Reads this source's rows. A spreadsheet or delimited file is read off the caller's
     /// thread; a database's rows come from its query, capped at <paramref name="maxRows"/>.</summary>
-    /// <param name="parameters">Values for '?' markers (see <see cref="DatabaseSource.QueryAsync"/>);
+    /// <param name="parameters">Values for @name markers (see <see cref="DatabaseSource.QueryAsync"/>);
     /// when absent, the ones the label document carries.</param>
     public static async Task<DataTable> LoadAsync(LabelDataSource source, string? labelPath,
         string? secret = null, int maxRows = DatabaseSource.DefaultMaxRows, CancellationToken cancellationToken = default,

@@ -1,4 +1,3 @@
-// src/Welvaria.Core/Import/EzplImporter.cs
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Welvaria.Core.Barcodes;

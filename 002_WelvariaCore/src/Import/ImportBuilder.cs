@@ -4,7 +4,7 @@ using Welvaria.Core.Labels;
 namespace Welvaria.Core.Import;
 
 /// <summary>
-/// Shared machinery for the binary converters (BRLABEL / .prw): a document in
+/// Shared machinery for the printer-language importers: a document in
 /// millimetres, dot→mm conversion, placement by rotation, and the report of
 /// what was preserved, rebuilt and dropped.
 /// </summary>

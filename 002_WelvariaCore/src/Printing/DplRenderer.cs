@@ -406,7 +406,7 @@ public static class DplRenderer
                     // The caption starts 4 dots under the bars and takes the rest of the height;
                     // with 100 dots and 80 for bars it gets 16.
                     if (turns == 0)
-                        Caption(left, top + barHeight + (decimal)4, symbol.ModuleCount * module, height - barHeight - 4, symbol.HumanReadable);
+                        Caption(left, top + barHeight + 4, symbol.ModuleCount * module, height - barHeight - 4, symbol.HumanReadable);
                     else
                         Warn($"Barcode '{Label(barcode)}': the GS1 text line is not printed for rotated barcodes yet.");
                     break;

@@ -201,7 +201,7 @@ public static class ZplRenderer
                 var codeSet = Code128.Encode(Gs1.ToCode128Data(Gs1.Parse(value)));
                 // GS1-128 turns the printer's text line off and prints the human-readable line as
                 // a separate field under the bars.
-                Zpl.Append(Inv($"^FO{x},{y}^BY{module},{3},{barHeight}^BC{orientation},{barHeight},N,N,N,N^FH^FD{Code128FieldData(codeSet)}^FS\n"));
+                Zpl.Append(Inv($"^FO{x},{y}^BY{module},3,{barHeight}^BC{orientation},{barHeight},N,N,N,N^FH^FD{Code128FieldData(codeSet)}^FS\n"));
                 if (barcode.ShowHumanReadable && quarterTurns == 0)
                 {
                     int textHeight = Math.Max(QrTopOffsetDots, boxHeight - barHeight - 4);
@@ -235,7 +235,7 @@ public static class ZplRenderer
             // Code 128 field data is already escaped per character, and escaping it again would
             // break its ">" codes.
             string field = barcode.Symbology == Symbology.Code128 ? data : Escape(data);
-            Zpl.Append(Inv($"^FO{x},{y}^BY{module},{3},{barHeight}{command}^FH^FD{field}^FS\n"));
+            Zpl.Append(Inv($"^FO{x},{y}^BY{module},3,{barHeight}{command}^FH^FD{field}^FS\n"));
         }
 
         private void Matrix(BarcodeObject barcode, MatrixSymbol symbol, string value)
@@ -375,7 +375,7 @@ public static class ZplRenderer
                 switch (codeword)
                 {
                     // Codeword 102 is FNC1.
-                    case 102 when true:
+                    case 102:
                         builder.Append(">8");
                         continue;
                     // A switch codeword only counts as a set change when it names a set other than
