@@ -292,7 +292,7 @@ public partial class DataSourceWindow : Window
         var options = new List<string> { NoQuantity };
         options.AddRange(table.Columns);
         QuantityBox.ItemsSource = options;
-        // Say the columns are Name and Qty and nothing was saved: FindIndex gives 1, so item 2,
+        // Say the columns are Name and Qty and nothing was saved: ColumnIndex gives 1, so item 2,
         // Qty, is selected. No match gives -1 + 1 = 0, the placeholder.
         int existing = table.ColumnIndex(_wantedQuantity);
         // Otherwise a conventional header means the same quantity everywhere, without saving a choice the

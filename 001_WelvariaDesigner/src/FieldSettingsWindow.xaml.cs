@@ -27,7 +27,7 @@ public partial class FieldSettingsWindow : Window {
         QuestionBox.Text = prompt.Question ?? "";
         FormatBox.ItemsSource = new[] { "Text", "Number", "Date (picked from a calendar)" };
         // The list order must follow PromptFormat (Text, Number, Date), because the selected index
-        // is cast to and from that enum here, at 155 and at 212.
+        // is cast to and from that enum here, in Format_Changed and in Ok_Click.
         FormatBox.SelectedIndex = (int)prompt.Format;
         DateFormatBox.ItemsSource = DateFormats;
         DateFormatBox.Text = prompt.DateFormat;
@@ -117,7 +117,7 @@ public partial class FieldSettingsWindow : Window {
         row.Children.Add(new System.Windows.Controls.Button { Content = "Cancel", Width = 80, IsCancel = true });
         panel.Children.Add(row);
         var dialog = new Window { Title = "Next serial number", Content = panel, Owner = this, SizeToContent = SizeToContent.WidthAndHeight, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
-        // The dialog only closes as accepted with a whole number, so the parses at 194 and 195
+        // The dialog only closes as accepted with a whole number, so the two parses below
         // cannot fail.
         ok.Click += (_, _) => { if (long.TryParse(ask.Text.Trim(), CultureInfo.InvariantCulture, out _)) dialog.DialogResult = true; else ask.Focus(); };
         // Selecting the current value lets typing replace it.

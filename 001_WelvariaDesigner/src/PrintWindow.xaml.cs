@@ -85,7 +85,7 @@ public partial class PrintWindow : Window
         var printers = new List<string>();
         // Listing installed printers fails on systems without winspool.drv; only the network
         // choice is offered then.
-        try { printers.AddRange(WindowsPrinter.Installed()); }		// winspool.drv is Windows-only
+        try { printers.AddRange(WindowsPrinter.Installed()); }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
         printers.Add(NetworkChoice);
         PrinterBox.ItemsSource = printers;

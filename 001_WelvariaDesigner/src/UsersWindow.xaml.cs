@@ -69,7 +69,7 @@ namespace Welvaria.Designer
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             if (Selected is not { } user) return;
-            // For example, Design and Log ticked gives UserRights.Design | UserRights.Log. Nothing
+            // For example, Design and Log ticked gives UserRights.Design | UserRights.ViewPrintLog. Nothing
             // ticked gives UserRights.None.
             var rights = Rights.Where(r => r.Box.IsChecked == true).Aggregate(UserRights.None, (all, r) => all | r.Right);
 

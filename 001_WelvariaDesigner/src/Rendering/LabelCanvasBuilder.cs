@@ -18,7 +18,7 @@ namespace Welvaria.Designer.Rendering;
 public static class LabelCanvasBuilder
 {
     /// <summary>
-    /// 1 pt = 1/72 in = 25.4/72 mm -- exactly <see cref="Welvaria.Core.Printing.EmfSpoolBuilder"/>'s
+    /// 1 pt = 1/72 in = 25.4/72 mm -- exactly <see cref="Welvaria.Core.Printing.TextFit"/>'s
     /// conversion, which is what makes this preview print at the size it shows.
     /// </summary>
     private const double MmPerPoint = 25.4 / 72.0;
